@@ -1,0 +1,29 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Prireto.Integration.GTFS.Domain.API;
+
+namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services;
+
+public sealed class StopInfoCache
+{
+    private readonly ConcurrentDictionary<string, Lazy<Task<IList<ShapeJourneyStopStop>>>> _cache = new();
+
+    public Task<IList<ShapeJourneyStopStop>> GetAsync(string tripId, Func<Task<IList<ShapeJourneyStopStop>>> factory)
+    {
+        // Lazy makes concurrent callers for the same trip share one factory call and one task. A
+        // faulted task stays cached until Invalidate or Clear.
+        return _cache.GetOrAdd(tripId, _ => new Lazy<Task<IList<ShapeJourneyStopStop>>>(factory)).Value;
+    }
+
+    public void Invalidate(string tripId)
+    {
+        // Removing an absent trip does nothing.
+        _cache.TryRemove(tripId, out _);
+    }
+    public void Clear()
+    {
+        _cache.Clear();
+    }
+}
