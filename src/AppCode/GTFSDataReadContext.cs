@@ -11,7 +11,6 @@ using Prireto.Integration.GTFS.Domain.API;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Npgsql;
-using Route = Prireto.Integration.GTFS.DataAccess.Domain.Route;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode;
 

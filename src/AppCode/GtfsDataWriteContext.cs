@@ -7,6 +7,8 @@ using System.Diagnostics.CodeAnalysis;
 using Prireto.Common.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.Domain;
+using Prireto.Integration.GTFS.Entities;
+using Prireto.Integration.GTFS.Entities.Enumerations;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions;
 using Microsoft.EntityFrameworkCore;
 using Npgsql;
@@ -204,6 +206,85 @@ public class GtfsDataWriteContext(
         await _gtfsStaticStore.UpdateTripsAsync(rules);
     }
 
+    // Entity-list forms of the saves above (GtfsStaticDataWriteServices): each maps its entities
+    // through the To*Dto mappers, resolving keys through the static store as the importer does,
+    // and writes through the same COPY path. Rows whose keys do not resolve are skipped.
+    public Task SaveAgenciesAsync(IList<Agency> agencies) =>
+        SaveAgenciesAsync(agencies.Select(x => x.ToAgencyDto()).ToAsyncEnumerable());
+
+    public Task SaveCalendarsAsync(IList<Calendar> calendars) =>
+        SaveCalendarsAsync(calendars.Select(x => x.ToCalendarDto()).ToAsyncEnumerable());
+
+    public Task SaveCalendarDatesAsync(IList<CalendarDate> calendarDates) =>
+        SaveCalendarDatesAsync(calendarDates
+            .Select(x => x.ToCalendarDateDto(_gtfsStaticStore.CalendarPks.GetValueOrDefault(x.ServiceId!))).ToAsyncEnumerable());
+
+    public Task SaveRoutesAsync(IList<Route> routes, IDictionary<string, string> rules, bool updateRouteShortcut) =>
+        SaveRoutesAsync(routes.Where(x => x.AgencyId != null && _gtfsStaticStore.AgenciesById.ContainsKey(x.AgencyId))
+            .Select(x => x.ToRouteDto(_gtfsStaticStore.AgenciesById[x.AgencyId!].AgencyPk)).ToAsyncEnumerable(), rules, updateRouteShortcut);
+
+    public Task SaveShapesAsync(IList<Shape> shapes) =>
+        SaveShapesAsync(shapes.Select(x => x.ToShapeDto(1)).ToAsyncEnumerable());
+
+    public Task SaveStopsAsync(IList<Stop> stops, IDictionary<string, string> rules) =>
+        SaveStopsAsync(stops.Select(x => x.ToStopDto()).ToAsyncEnumerable(), rules);
+
+    public Task SaveTransfersAsync(IList<Transfer> transfers) =>
+        SaveTransfersAsync(transfers
+            .Where(x => _gtfsStaticStore.StopsById.ContainsKey(x.FromStopId!) && _gtfsStaticStore.StopsById.ContainsKey(x.ToStopId!))
+            .Select(x => x.ToTransferDto(_gtfsStaticStore.StopsById[x.FromStopId!].StopPk, _gtfsStaticStore.StopsById[x.ToStopId!].StopPk))
+            .ToAsyncEnumerable());
+
+    public Task SaveTripsAsync(IList<Trip> trips, IDictionary<string, string> rules) =>
+        SaveTripsAsync(trips.Where(x => x.RouteId != null && _gtfsStaticStore.RoutesById.ContainsKey(x.RouteId))
+            .Select(x => x.ToTripDto(_gtfsStaticStore.RoutesById[x.RouteId!].RoutePk,
+                string.IsNullOrWhiteSpace(x.ServiceId) ? null : _gtfsStaticStore.ServicePks.GetValueOrDefault(x.ServiceId),
+                string.IsNullOrWhiteSpace(x.ShapeId) ? null : _gtfsStaticStore.ShapePkById.GetValueOrDefault(x.ShapeId)))
+            .ToAsyncEnumerable(), rules);
+
+    /// <summary>
+    /// No stop time mapper exists, so the rows are built here; each trip's endpoints are its lowest
+    /// and highest stop sequence.
+    /// </summary>
+    public Task SaveStopTimesAsync(IList<StopTime> stopTimes)
+    {
+        var dtos = stopTimes
+            .Where(x => _gtfsStaticStore.TripsById.ContainsKey(x.TripId!) && _gtfsStaticStore.StopsById.ContainsKey(x.StopId!))
+            .Select(x => new StopTimeDto
+            {
+                TripId = x.TripId!,
+                TripPk = _gtfsStaticStore.TripsById[x.TripId!].TripPk,
+                StopId = x.StopId,
+                StopPk = _gtfsStaticStore.StopsById[x.StopId!].StopPk,
+                StopSequence = x.StopSequence,
+                StopHeadsign = x.StopHeadsign,
+                ArrivalTime = x.ArrivalTime.GetValueOrDefault().ToTimeOnly(),
+                ArrivalSeconds = x.ArrivalTime.GetValueOrDefault().TotalSeconds,
+                DepartureTime = x.DepartureTime.GetValueOrDefault().ToTimeOnly(),
+                DepartureSeconds = x.DepartureTime.GetValueOrDefault().TotalSeconds,
+                PickupType = (x.PickupType ?? PickupType.Regular).ToString(),
+                DropOffType = (x.DropOffType ?? DropOffType.Regular).ToString(),
+                ShapeDistTravelled = x.ShapeDistTravelled,
+                TimepointType = (x.TimepointType ?? TimePointType.Approximate).ToString()
+            }).ToList();
+
+        var endpoints = dtos.GroupBy(x => x.TripPk).Select(g =>
+        {
+            var first = g.MinBy(x => x.StopSequence)!;
+            var last = g.MaxBy(x => x.StopSequence)!;
+            return new TripEndpointDto
+            {
+                TripPk = g.Key,
+                FirstStopPk = first.StopPk, FirstStopSequence = first.StopSequence,
+                FirstDepartureTime = first.DepartureTime, FirstDepartureSeconds = first.DepartureSeconds,
+                LastStopPk = last.StopPk, LastStopSequence = last.StopSequence,
+                LastArrivalTime = last.ArrivalTime, LastArrivalSeconds = last.ArrivalSeconds
+            };
+        });
+
+        return SaveStopTimesAsync(dtos.ToAsyncEnumerable(), endpoints.ToAsyncEnumerable());
+    }
+
     public async Task SaveRealtimeAsync(GtfsRealTimeDataContainer container)
     {
         await using var connection = await GetOpenNpgsqlConnectionAsync();
@@ -356,9 +437,9 @@ public class GtfsDataWriteContext(
         // descending and taking the first of each group maps every Id to the row from the newest
         // feed. The stop time updates below rely on this map, so it must be rebuilt after the trip
         // update COPY and before they are streamed.
-        _tripUpdateLookups = await this.TripUpdates.OrderByDescending(x => x.RealtimeFeedId)
+        _tripUpdateLookups = await this.TripUpdates
             .GroupBy(x => x.Id)
-            .ToDictionaryAsync(c => c.Key, c => c.First().TripUpdatePk);
+            .ToDictionaryAsync(c => c.Key, c => c.OrderByDescending(x => x.RealtimeFeedId).First().TripUpdatePk);
         
         stopwatch.Stop();
         _logger.LogDebug("Save trip updates elapsed in [{elapsed}] ms", stopwatch.ElapsedMilliseconds);

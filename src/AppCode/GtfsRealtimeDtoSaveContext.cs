@@ -63,6 +63,15 @@ public sealed class GtfsRealtimeDtoSaveContext : IAsyncDisposable, IDisposable
 
         // This list sets the completion order, and only writers in it are completed on disposal.
         _contexts.AddRange([VehiclePositions, TripUpdates, StopTimeUpdates, Alerts, EntitySelectors]);
+
+        // New shapes are only written when detours are detected; the writer puts the feed id last.
+        if (detectDetour)
+        {
+            NewShapes = new NewShapeDtoSaveContext(
+                "COPY gtfs.new_shape (trip_id, sequence, latitude, longitude, realtime_feed_id) FROM STDIN (FORMAT BINARY)",
+                connectionString);
+            _contexts.Add(NewShapes);
+        }
     }
 
     /// <summary>Complete all open bulk-import contexts (synchronous).</summary>

@@ -7,6 +7,7 @@ using Prireto.Integration.GTFS.Extensions;
 using System;
 using System.Collections.Generic;
 using TransitRealtime;
+using Stop = Prireto.Integration.GTFS.Domain.API.Stop;
 
 public static class StopDtoExtensions
 {

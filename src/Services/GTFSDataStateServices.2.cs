@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using Prireto.Common.DataAccess.Abstractions.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Interfaces;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode;

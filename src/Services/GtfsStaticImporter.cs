@@ -21,11 +21,12 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Text;
 using TransitRealtime;
-using Extensions = Prireto.Integration.GTFS.Extensions.Extensions;
 using TimeOfDay = Prireto.Integration.GTFS.Entities.TimeOfDay;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
 {
+    using Extensions = Prireto.Integration.GTFS.Extensions.Extensions;
+
     /// <summary>
     /// GTFS Importer for PostgreSQL
     /// </summary>
@@ -98,7 +99,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
             // StreamReader strips a UTF-8 byte order mark, so the first header name still matches.
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var agencyIdCol = csv.GetOrdinal("agency_id");
             var agencyNameCol = csv.GetOrdinal("agency_name");
@@ -152,7 +153,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var routeIdCol = csv.GetOrdinal("route_id");
             var agencyIdCol = csv.GetOrdinal("agency_id");
@@ -233,7 +234,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var tripIdCol = csv.GetOrdinal("trip_id");
             var routeIdCol = csv.GetOrdinal("route_id");
@@ -316,7 +317,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var tripIdCol = csv.GetOrdinal("trip_id");
             var arrivalTimeCol = csv.GetOrdinal("arrival_time");
@@ -333,7 +334,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
             {
                 string tripId = csv.GetString(tripIdCol);
                 string stopId = csv.GetString(stopIdCol);
-                string stopHeadsign = csv.GetString(stopHeadsignCol);
+                string? stopHeadsign = csv.GetNullableString(stopHeadsignCol);
                 string arrivalTime = csv.GetString(arrivalTimeCol);
                 string departureTime = csv.GetString(departureTimeCol);
 
@@ -423,7 +424,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var stopIdCol = csv.GetOrdinal("stop_id");
             var stopNameCol = csv.GetOrdinal("stop_name");
@@ -487,7 +488,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var shapeIdCol = csv.GetOrdinal("shape_id");
             var latCol = csv.GetOrdinal("shape_pt_lat");
@@ -521,7 +522,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var serviceIdCol = csv.GetOrdinal("service_id");
             var mondayCol = csv.GetOrdinal("monday");
@@ -570,7 +571,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var serviceIdCol = csv.GetOrdinal("service_id");
             var dateCol = csv.GetOrdinal("date");
@@ -601,7 +602,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
         {
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var fromStopIdCol = csv.GetOrdinal("from_stop_id");
             var toStopIdCol = csv.GetOrdinal("to_stop_id");
@@ -675,7 +676,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
 
             await using Stream stream = entry.Open();
             using StreamReader reader = new(stream, Encoding.UTF8);
-            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, cancellationToken: cancellationToken);
+            await using CsvDataReader csv = await CsvDataReader.CreateAsync(reader, null, cancellationToken);
 
             var feedPublisherNameCol = csv.GetOrdinal("feed_publisher_name");
             var feedPublisherUrlCol = csv.GetOrdinal("feed_publisher_url");

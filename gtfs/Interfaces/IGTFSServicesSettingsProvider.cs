@@ -1,0 +1,11 @@
+using Prireto.Integration.GTFS.Domain;
+
+namespace Prireto.Integration.GTFS.Interfaces;
+
+/// <summary>
+/// Supplies the GTFSServicesSettings; consumers read them once.
+/// </summary>
+public interface IGTFSServicesSettingsProvider
+{
+    GTFSServicesSettings Get();
+}
