@@ -1100,7 +1100,7 @@ public class GTFSDataReadContext : GTFSDataContext
 
     /// <summary>
     /// Groups point rows into one RouteShape for each pair of route and shape. The first row of a
-    /// group supplies the route and trip details, and later rows add only points.
+    /// group supplies the route and trip details, and later rows of that trip add only points.
     /// </summary>
     private async Task<IList<RouteShape>> DoLoadRouteShapesAsync(DbConnection dbConnection, IList<string> routeIds = null, IList<string> tripIds = null)
     {
@@ -1169,6 +1169,9 @@ public class GTFSDataReadContext : GTFSDataContext
                 };
                 lookup[key] = route;
             }
+
+            // Other trips on the same shape repeat its points, so only the group's trip adds them.
+            if (route.TripId != reader.GetString(reader.GetOrdinal("trip_id"))) continue;
 
             // A missing distance_travelled is kept as null rather than zero, so it can be told
             // apart from the shape's starting point.

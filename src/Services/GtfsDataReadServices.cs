@@ -291,13 +291,13 @@ public class GtfsDataReadServices :
         if (type == StopType.StopPoint)
         {
             // A stop point also matches rows where LocationType is null or empty, because those
-            // have no explicit type. Every other type needs an exact match of the enum name,
-            // ignoring case.
-            stopsQuery = stopsQuery.Where(x => x.LocationType == null || x.LocationType == "" || x.LocationType.Equals(type.ToString(), StringComparison.OrdinalIgnoreCase));
+            // have no explicit type, and rows stored as LocationType.Stop. Every other type needs
+            // an exact match of the enum name, ignoring case.
+            stopsQuery = stopsQuery.Where(x => x.LocationType == null || x.LocationType == "" || x.LocationType.ToLower() == nameof(LocationType.Stop).ToLower());
         }
         else
         {
-            stopsQuery = stopsQuery.Where(x => x.LocationType != null && x.LocationType.Equals(type.ToString(), StringComparison.OrdinalIgnoreCase));
+            stopsQuery = stopsQuery.Where(x => x.LocationType != null && x.LocationType.ToLower() == type.ToString().ToLower());
         }
 
         var stopDtos = await stopsQuery.ToListAsync();
