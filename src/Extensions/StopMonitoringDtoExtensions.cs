@@ -97,9 +97,7 @@ public static class StopMonitoringDtoExtensions
         bool modifyStopName = false)
     {
         var stopName = reader.GetString("stop_name");
-        // This result is discarded, so the rules never reach StopName here, unlike the other
-        // mappings.
-        stopName.Normalize(rules);
+        stopName = stopName.Normalize(rules);
 
         return new StopMonitoringDto
         {

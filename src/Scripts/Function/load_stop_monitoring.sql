@@ -1,6 +1,7 @@
 -- For each vehicle's current position on a timetable trip: the trip's calls from its current stop on,
 -- with aimed times (service date + timetable seconds, agency time zone) and realtime times from the
 -- newest trip update. NULL arguments do not filter; p_stop_id keeps only the call at that stop.
+-- direction_id is the DirectionType value of trip.direction (None = -1).
 -- plpgsql because it reads the view gtfs.vehicle_position_current, created after the functions.
 CREATE OR REPLACE FUNCTION gtfs.load_stop_monitoring(p_agency_id text DEFAULT NULL, p_vehicle_label text DEFAULT NULL, p_stop_id text DEFAULT NULL)
 RETURNS TABLE (
@@ -28,7 +29,7 @@ SELECT s.id, st.stop_sequence, COALESCE(s.name, ''),
        r.id, COALESCE(r.short_name, ''), COALESCE(r.long_name, ''), COALESCE(r.description, ''), r.shortcut,
        COALESCE(r.type, ''), COALESCE(r.color, ''), COALESCE(r.text_color, ''),
        t.id, COALESCE(tu.schedule_relationship, 'Scheduled'), COALESCE(NULLIF(t.headsign, ''), ds.name, ''),
-       CASE t.direction WHEN 'OppositeDirection' THEN 1 ELSE 0 END,
+       CASE t.direction WHEN 'OneDirection' THEN 0 WHEN 'OppositeDirection' THEN 1 ELSE -1 END,
        x.aimed_arr, x.aimed_dep,
        x.aimed_arr + rt.arrival_delay * interval '1 second',
        x.aimed_dep + rt.departure_delay * interval '1 second',
