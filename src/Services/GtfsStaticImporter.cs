@@ -75,10 +75,11 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
                 await ImportShapesAsync(archive, cancellationToken);
                 await ImportStopsAsync(archive, rules, useNdov, cancellationToken);
                 await ImportTripsAsync(archive, rules, cancellationToken);
-                await ImportTransfersAsync(archive, cancellationToken);
-                // Last, because it needs _allowedTrips from the trips step and builds the trip
+                // After trips, because it needs _allowedTrips from the trips step and builds the trip
                 // endpoints while its rows stream.
                 await ImportStopTimesAsync(archive, cancellationToken);
+                // Transfers keep only stops in _allowedStops, which the stop times step fills.
+                await ImportTransfersAsync(archive, cancellationToken);
 
                 return Response<bool>.Success(true);
             }
