@@ -66,31 +66,10 @@ public class StaticTests
         Assert.ThrowsAny<ArgumentException>(() => importer.ParseDateOnly("20240230"));
     }
 
-    static string Agg(string columns, string from, string order) =>
-        $"(SELECT string_agg(concat_ws('|', {columns}), ';' ORDER BY {order}) FROM {from})";
-
-    /// <summary>The table contents both write paths must give, keys compared through their joins.</summary>
+    /// <summary>Every static table's rows, less the columns the two write paths fill differently.</summary>
     static string Contents() => Convert.ToString(GtfsDatabase.Scalar("SELECT concat_ws(E'\\n', " + string.Join(", ",
-        Agg("id, name, url, timezone, language_code", "gtfs.agency", "id"),
-        Agg("service_id, monday, sunday, start_date, end_date", "gtfs.calendar", "service_id"),
-        Agg("d.service_id, d.date, d.exception_type, d.calendar_pk = COALESCE(c.id, 0)",
-            "gtfs.calendar_date d LEFT JOIN gtfs.calendar c ON c.service_id = d.service_id", "d.service_id"),
-        Agg("r.id, r.agency_id, r.agency_pk = a.agency_pk, r.short_name, r.long_name, r.type, r.color",
-            "gtfs.route r JOIN gtfs.agency a ON a.id = r.agency_id", "r.id"),
-        Agg("id, sequence, latitude, longitude, distance_travelled", "gtfs.shape", "id, sequence"),
-        Agg("id, code, name, latitude, longitude, location_type, platform_code", "gtfs.stop", "id"),
-        Agg("t.id, t.route_id, t.route_pk = r.route_pk, t.headsign, COALESCE(t.block_id, 0), t.service_pk = COALESCE(c.id, 0), " +
-            "t.shape_pk IS NOT DISTINCT FROM (SELECT shape_pk FROM gtfs.shape s WHERE s.id = t.shape_id ORDER BY sequence LIMIT 1)",
-            "gtfs.trip t JOIN gtfs.route r ON r.id = t.route_id LEFT JOIN gtfs.calendar c ON c.service_id = t.service_id", "t.id"),
-        Agg("st.trip_id, st.stop_id, st.stop_sequence, st.arrival_time, st.arrival_seconds, st.departure_time, " +
-            "st.departure_seconds, st.shape_dist_travelled, st.trip_pk = t.trip_pk, st.stop_pk = s.stop_pk",
-            "gtfs.stop_time st JOIN gtfs.trip t ON t.id = st.trip_id JOIN gtfs.stop s ON s.id = st.stop_id", "st.trip_id, st.stop_sequence"),
-        Agg("t.id, f.id, e.first_stop_sequence, e.first_departure_seconds, l.id, e.last_stop_sequence, e.last_arrival_seconds",
-            "gtfs.trip_endpoint e JOIN gtfs.trip t ON t.trip_pk = e.trip_pk JOIN gtfs.stop f ON f.stop_pk = e.first_stop_pk " +
-            "JOIN gtfs.stop l ON l.stop_pk = e.last_stop_pk", "t.id"),
-        Agg("x.from_stop_id, x.to_stop_id, x.transfer_type, x.minimum_transfer_time, x.from_stop_pk = f.stop_pk, x.to_stop_pk = t.stop_pk",
-            "gtfs.transfer x JOIN gtfs.stop f ON f.id = x.from_stop_id JOIN gtfs.stop t ON t.id = x.to_stop_id", "x.from_stop_id"),
-        Agg("publisher_name, publisher_url, lang, start_date, end_date, version, tag", "gtfs.feed_info", "id")) + ")"))!;
+        "agency calendar calendar_date route shape stop trip stop_time trip_endpoint transfer feed_info".Split(' ').Select(table =>
+            $"(SELECT string_agg(j::text, ';' ORDER BY j::text) FROM (SELECT to_jsonb(x) - '{{create_date,shortcut,description,parent_station,wheelchair_boarding,block_id,shape_id,bikes_allowed,accessibility_type}}'::text[] AS j FROM gtfs.{table} x) r)")) + ")"))!;
 
     static IEnumerable<Dictionary<string, string>> Rows(string file)
     {
@@ -176,7 +155,7 @@ public class StaticTests
 
         Assert.All(responses, response => Assert.True(response.IsSuccess, response.Message));
         Assert.Equal(imported, Contents());
-        Assert.Contains("T2|S2|2|00:05:00|86700|00:06:00|86760", imported);
+        Assert.Contains("\"last_arrival_seconds\": 87600", imported);
     }
 
     [Fact]
@@ -193,9 +172,15 @@ public class StaticTests
         Assert.Equal(6L, GtfsDatabase.Count("nearest_stop_summary"));
         Assert.Equal("0,800,2600", GtfsDatabase.Scalar(
             "SELECT string_agg(distance::text, ',' ORDER BY sequence) FROM gtfs.shape_info WHERE trip_id = 'T1'"));
+        using (var read = Db.ReadFactory.Create())
+            Assert.Equal("NOORD", read.LoadTripInfo(["T2"]).Single().LastStopName);
 
-        GtfsDatabase.Scalar("DELETE FROM gtfs.trip WHERE id = 'T3'; UPDATE gtfs.route SET shortcut = NULL");
+        // Shape points without a distance get the distance along the shape.
+        GtfsDatabase.Scalar("DELETE FROM gtfs.trip WHERE id = 'T3'; UPDATE gtfs.route SET shortcut = NULL; " +
+            "UPDATE gtfs.shape SET distance_travelled = NULL WHERE id = 'SH1'");
         await services.RunInitialScriptsAsync(true);
+        Assert.Equal("0,744,3377", GtfsDatabase.Scalar(
+            "SELECT string_agg(round(distance)::text, ',' ORDER BY sequence) FROM gtfs.shape_info WHERE trip_id = 'T1'"));
         Assert.Equal(3L, GtfsDatabase.Count("trip_info"));
         Assert.Equal(6L, GtfsDatabase.Count("shape_info"));
         Assert.Equal("1,2,10", GtfsDatabase.Scalar("SELECT string_agg(shortcut, ',' ORDER BY route_pk) FROM gtfs.route"));
