@@ -1,4 +1,5 @@
--- Newest position of each vehicle label, with its trip, route and agency.
+-- Newest position of each vehicle label, with its trip, route and agency; reports without coordinates are
+-- left out, as the readers map both as non-null.
 CREATE OR REPLACE VIEW gtfs.vehicle_position_current AS
 SELECT DISTINCT ON (vp.vehicle_label)
        vp.vehicle_label,
@@ -30,5 +31,5 @@ SELECT DISTINCT ON (vp.vehicle_label)
 FROM gtfs.vehicle_position vp
 LEFT JOIN gtfs.trip t ON t.id = vp.trip_id
 LEFT JOIN gtfs.route r ON r.id = COALESCE(t.route_id, vp.trip_route_id)
-WHERE vp.vehicle_label IS NOT NULL
+WHERE vp.vehicle_label IS NOT NULL AND vp.position_latitude IS NOT NULL AND vp.position_longitude IS NOT NULL
 ORDER BY vp.vehicle_label, vp.timestamp DESC NULLS LAST, vp.id DESC;
