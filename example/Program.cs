@@ -1,3 +1,4 @@
+using System.Globalization;
 using Microsoft.Extensions.Logging.Abstractions;
 using Prireto.Common.DataAccess.Base;
 using Prireto.Integration.GTFS.DataAccess.Domain;
@@ -56,7 +57,7 @@ var snapshot = new GtfsRealTimeDataContainer
     {
         Header = new MTFeedHeader { Timestamp = now },
         Items = [new MTVehiclePosition { VehicleId = 1, Label = vehicleLabel, TripId = tripId, TripRouteId = trip.RouteId, StopId = stopId,
-            Latitude = double.Parse(args[4]), Longitude = double.Parse(args[5]), Timestamp = now, Active = true,
+            Latitude = double.Parse(args[4], CultureInfo.InvariantCulture), Longitude = double.Parse(args[5], CultureInfo.InvariantCulture), Timestamp = now, Active = true,
             CurrentStatus = MTVehicleStopStatus.IN_TRANSIT_TO, TripStartDate = DateOnly.FromDateTime(DateTime.UtcNow) }]
     },
     TripUpdateFeed = new TripUpdateFeed { Header = new MTFeedHeader { Timestamp = now } }
