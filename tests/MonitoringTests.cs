@@ -121,6 +121,11 @@ public class MonitoringTests
         var onward = Assert.Single(journey.OnwardCalls.OnwardCall);
         Assert.Equal(("S3", 3, 1800d, 120), (onward.StopPointRef, onward.StopSequence, onward.RemainingDistance, onward.ArrivalDelay));
 
+        // The journey carries its trip's schedule relationship, not its stop's: V3's trip is cancelled.
+        var cancelled = Assert.Single(Assert.Single((await services.LoadVehicleMonitoringConnectionAsync(GtfsDatabase.Rules, "A1", "V3"))
+            .Gtfs.ServiceDelivery.VehicleMonitoringDelivery).VehicleActivity).MonitoredVehicleJourney;
+        Assert.Equal(("Scheduled", "Canceled"), (journey.TripScheduleRelationship, cancelled.TripScheduleRelationship));
+
         Assert.Null(await services.LoadVehicleMonitoringConnectionAsync(GtfsDatabase.Rules, null, "V1"));
     }
 

@@ -138,7 +138,7 @@ public class VehicleMonitoringBuilder
             DestinationRef = dto.DestinationStopId,
             DestinationName = dto.DestinationStopName,
             VehicleRef = dto.VehicleLabel,
-            TripScheduleRelationship = dto.StopScheduleRelationship,
+            TripScheduleRelationship = dto.TripScheduleRelationship,
             TripHeadSign = dto.TripHeadsign,
             BikesAllowed = dto.BikesAllowed,
             RouteColor = dto.RouteColor,
