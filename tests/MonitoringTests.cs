@@ -6,6 +6,7 @@ using Prireto.Integration.GTFS.Domain.API;
 using Prireto.Integration.GTFS.Entities.Enumerations;
 using Prireto.Integration.GTFS.Interfaces;
 using Xunit;
+using ScheduleRelationship = TransitRealtime.TripDescriptor.Types.ScheduleRelationship;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 

@@ -1,5 +1,6 @@
 using Prireto.Integration.GTFS.DataAccess.Domain;
 using Prireto.Integration.GTFS.Domain;
+using ScheduleRelationship = TransitRealtime.TripDescriptor.Types.ScheduleRelationship;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 

@@ -14,7 +14,7 @@ public class MTTripUpdate
     public int? TripDirectionId { get; set; }
     public DateOnly? TripStartDate { get; set; }
     public TimeOnly? TripStartTime { get; set; }
-    public ScheduleRelationship? ScheduleRelationship { get; set; }
+    public TransitRealtime.TripDescriptor.Types.ScheduleRelationship? ScheduleRelationship { get; set; }
     public long? Timestamp { get; set; }
     public bool Active { get; set; }
     public string? Version { get; set; }
