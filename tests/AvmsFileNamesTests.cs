@@ -18,5 +18,6 @@ public class AvmsFileNamesTests
         inFolder.UpdateWithOutputFolder("out", "V12");
         Assert.Equal("out/V12/mapdata.xml", inFolder.MapDataFileName);
         Assert.Equal("out/V12_tst/nextstop.json", inFolder.NextStopFileName);
+        Assert.Equal("out/V12/detours.json", inFolder.DetourFileName);
     }
 }

@@ -102,6 +102,10 @@ public class MonitoringTests
         Assert.Equal([At(85920), At(420, 1), At(1320, 1)], rows.Select(x => x.ExpectedArrivalDate!.Value.DateTime));
         Assert.Equal([0d, 800d, 2600d], rows.Select(x => x.RemainingDistance));
         Assert.All(rows, x => Assert.Equal(("V3", "T2"), (x.VehicleLabel, x.TripId)));
+
+        // V3 has no row at S4: its last known stop, S1, gives the trip's stops from the timetable.
+        var fallback = await Services().LoadRawStopMonitoringAsync(GtfsDatabase.Rules, "A1", "S4", "V3");
+        Assert.Equal([(false, At(85800)), (false, At(300, 1)), (false, At(1200, 1))], fallback.Select(x => (x.IsRealtime, x.AimedArrivalDate.DateTime)));
     }
 
     [Fact]
@@ -126,6 +130,11 @@ public class MonitoringTests
         var cancelled = Assert.Single(Assert.Single((await services.LoadVehicleMonitoringConnectionAsync(GtfsDatabase.Rules, "A1", "V3"))
             .Gtfs.ServiceDelivery.VehicleMonitoringDelivery).VehicleActivity).MonitoredVehicleJourney;
         Assert.Equal(("Scheduled", "Canceled"), (journey.TripScheduleRelationship, cancelled.TripScheduleRelationship));
+
+        // Every vehicle of the agency: one activity each, its distances measured on its own trip's shape.
+        var all = Assert.Single((await services.LoadVehicleMonitoringConnectionAsync(GtfsDatabase.Rules, "A1", null)).Gtfs.ServiceDelivery.VehicleMonitoringDelivery);
+        Assert.Equal(["V1 S2:0 S3:1800", "V2 S1:0 S4:3000", "V3 S1:0 S2:800 S3:2600"], all.VehicleActivity.Select(x => x.MonitoredVehicleJourney).Select(j =>
+            $"{j.VehicleRef} {j.MonitoredCall.StopPointRef}:{j.MonitoredCall.RemainingDistance}" + string.Concat(j.OnwardCalls.OnwardCall.Select(c => $" {c.StopPointRef}:{c.RemainingDistance}"))));
 
         Assert.Null(await services.LoadVehicleMonitoringConnectionAsync(GtfsDatabase.Rules, null, "V1"));
     }

@@ -100,7 +100,7 @@ public class ReadTests(ReadFixture fixture) : IClassFixture<ReadFixture>
     public async Task Stops_ByIdTypeAllAndTitleCase()
     {
         var stop = _services.LoadStopById(Rules, "S1");
-        Assert.Equal(("CENTRAAL STATION", "A", "1001", "Stop"), (stop.StopName, stop.PlatformCode, stop.StopCode, stop.LocationType));
+        Assert.Equal(("CENTRAAL STATION", "A", "1001", "Stop", 1), (stop.StopName, stop.PlatformCode, stop.StopCode, stop.LocationType, stop.WheelchairBoarding));
         Assert.Equal("DAM", (await _services.LoadStopByIdAsync(Rules, "S2")).StopName);
         Assert.Null(_services.LoadStopById(Rules, "nope"));
         Assert.Null(await _services.LoadStopByIdAsync(Rules, "nope"));

@@ -1,8 +1,10 @@
+using System.Collections.Frozen;
 using Microsoft.Extensions.Caching.Memory;
 using Prireto.Common.Abstractions.Caching;
 using Prireto.Common.DataAccess.Base;
 using Prireto.Integration.GTFS.DataAccess.Domain;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode;
+using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services;
 using Prireto.Integration.GTFS.Domain;
 using Prireto.Integration.GTFS.Domain.API;
@@ -196,6 +198,11 @@ public class RealtimeTests
         Assert.Same(Assert.Single(store.EntitySelectorsByStopId["S4"]), Assert.Single(store.EntitySelectorsByAgencyId["A1"]));
         Assert.Equal("AL1", Assert.Single(store.EntitySelectorsByRouteId["R1"]).AlertId);
         Assert.Empty(store.EntitySelectorsByTripId);
+        // AL1 runs from 23:03:20 to 01:03:20 UTC around 1 January 1970; it is active only for an agency with a time zone.
+        var zones = new Dictionary<string, TimeZoneInfo> { ["A1"] = TimeZoneInfo.Utc }.ToFrozenDictionary();
+        Assert.False(TestSnapshot.Alerts(200).Items[0].IsActive(new VehiclePosition { AgencyId = "A1" }, zones, out var period));
+        Assert.Equal((new DateTime(1, 1, 1, 23, 3, 20).ToLongTimeString(), new DateTime(1, 1, 1, 1, 3, 20).ToLongTimeString()), period);
+        Assert.False(TestSnapshot.Alerts(200).Items[0].IsActive(new VehiclePosition { AgencyId = "A9" }, zones, out _));
 
         store.UpdateShapes([new() { ShapeId = "SH9", EncodedPolyline = "_p~iF~ps|U_ulLnnqC_mqNvxq`@" }]);
         Assert.Equal([(0, 38.5, -120.2), (1, 40.7, -120.95), (2, 43.252, -126.453)],

@@ -34,6 +34,7 @@ public class StaticTests
         var first = Keys();
         Assert.EndsWith(";10;4;2;2;1", first);
         Assert.Equal(6L, GtfsDatabase.Count("stop"));
+        Assert.Equal("ST", GtfsDatabase.Scalar("SELECT parent_station FROM gtfs.stop WHERE id = 'S1'"));
 
         var again = await Importer().ImportAsync(TestFeed.Build(), GtfsDatabase.Rules, "again");
         Assert.True(again.IsSuccess, again.Message);
@@ -216,6 +217,7 @@ public class StaticTests
         Assert.Equal([1, 2, 3], store.StopInfoByTripPk[t1].Select(x => x.StopSequence));
         Assert.Equal(3, store.ShapesByTripPk[t1].Length);
         Assert.Equal(2, store.TransfersByFromStopId.Count);
+        Assert.Same(store.StopsById["ST"], store.StopsById["S1"].ParentStop);
 
         // The trip over midnight departs S2 after the day's other trips, at 24:06.
         var departures = store.ScheduledDeparturesByStopPk[s2];

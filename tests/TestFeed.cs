@@ -12,8 +12,11 @@ public static class TestFeed
 {
     public static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.UtcNow);
 
-    /// <summary>Seconds after midnight of the current minute; trip T1 is under way at this time.</summary>
-    public static readonly int Now = (int)DateTime.UtcNow.TimeOfDay.TotalSeconds / 60 * 60;
+    /// <summary>
+    /// Seconds after midnight of the current minute, at least 300 so that T1, under way at this
+    /// time, leaves its first stop five minutes earlier on the same day.
+    /// </summary>
+    public static readonly int Now = Math.Max(300, (int)DateTime.UtcNow.TimeOfDay.TotalSeconds / 60 * 60);
 
     public static string Time(int seconds) => $"{seconds / 3600:00}:{seconds / 60 % 60:00}:{seconds % 60:00}";
 
@@ -35,13 +38,13 @@ public static class TestFeed
                 R10,A2,10,Station - Haven,0,0000FF,FFFFFF
                 """,
             ["stops.txt"] = """
-                stop_id,stop_code,stop_name,stop_lat,stop_lon,location_type,parent_station,platform_code
-                ST,,CENTRAAL STATION,52.3780,4.9000,1,,
-                S1,1001,CENTRAAL STATION,52.3781,4.9001,0,ST,A
-                S2,1002,DAM,52.3730,4.8930,0,,
-                S3,1003,NOORD,52.3900,4.9200,0,,
-                S4,1004,OOST,52.3600,4.9300,0,,
-                S5,1005,HAVEN,52.4000,4.8800,0,,
+                stop_id,stop_code,stop_name,stop_lat,stop_lon,location_type,parent_station,platform_code,wheelchair_boarding
+                ST,,CENTRAAL STATION,52.3780,4.9000,1,,,
+                S1,1001,CENTRAAL STATION,52.3781,4.9001,0,ST,A,1
+                S2,1002,DAM,52.3730,4.8930,0,,,
+                S3,1003,NOORD,52.3900,4.9200,0,,,
+                S4,1004,OOST,52.3600,4.9300,0,,,
+                S5,1005,HAVEN,52.4000,4.8800,0,,,
                 """,
             ["trips.txt"] = """
                 route_id,service_id,trip_id,trip_headsign,direction_id,shape_id,block_id

@@ -68,8 +68,8 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode
             VehicleToIpNetFileName = outputFolder + VehicleToIpNetFileName + ".xml";
             // VarA4196 and next-stop files go to the test folder, not the vehicle folder.
             VarA4196FileName = outputTestFolder + VarA4196FileName + ".xml";
-            // DetourFileName is left unchanged here, so it keeps no extension and no folder.
             NextStopFileName = outputTestFolder + NextStopFileName + ".json";
+            DetourFileName = outputFolder + DetourFileName + ".json";
         }
     }
 }

@@ -54,10 +54,8 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
             // "now". Example: start 0 is 1970-01-01 00:00 UTC, shown in the agency's offset.
             var start = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeSeconds(alert.ActivePeriods.Start.Value), timeZone);
             var end = TimeZoneInfo.ConvertTime(DateTimeOffset.FromUnixTimeSeconds(alert.ActivePeriods.End.Value), timeZone);
-            // Built from the date part only, so both strings show the midnight time of day, not
-            // the real start and end times.
-            activePeriod.Item1 = start.Date.ToLongTimeString();
-            activePeriod.Item2 = end.Date.ToLongTimeString();
+            activePeriod.Item1 = start.DateTime.ToLongTimeString();
+            activePeriod.Item2 = end.DateTime.ToLongTimeString();
             // Both bounds are inclusive.
             return now >= start && now <= end;
         }

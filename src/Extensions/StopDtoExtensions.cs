@@ -37,7 +37,7 @@ public static class StopDtoExtensions
             LocationType = dto.LocationType,
             ParentStation = dto.ParentStation,
             StopTimezone = dto.Timezone,
-            WheelchairBoarding = dto.WheelchairBoarding.ToNullableInteger(),
+            WheelchairBoarding = Enum.TryParse<TransitRealtime.Stop.Types.WheelchairBoarding>(dto.WheelchairBoarding, out var wheelchairBoarding) ? (int)wheelchairBoarding : null,
             LevelId = dto.LevelId,
             PlatformCode = dto.PlatformCode
         };

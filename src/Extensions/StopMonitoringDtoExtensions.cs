@@ -10,14 +10,18 @@ using System.Data.Common;
 public static class StopMonitoringDtoExtensions
 {
     /// <summary>
-    /// Field-by-field copy so later edits do not affect the source; fields not listed here keep
-    /// their defaults in the copy.
+    /// Field-by-field copy so later edits do not affect the source. It keeps the trip and stop keys
+    /// and the arrival dates that the stop monitoring fallback reads; the flags keep their defaults.
     /// </summary>
     public static StopMonitoringDto Clone(this StopMonitoringDto source) =>
         new()
         {
             StopId = source.StopId,
             StopSequence = source.StopSequence,
+            TripKey = source.TripKey,
+            StopKey = source.StopKey,
+            AimedArrivalDate = source.AimedArrivalDate,
+            ExpectedArrivalDate = source.ExpectedArrivalDate,
             StopName = source.StopName,
             TtsStopName = source.TtsStopName,
             StopLongitude = source.StopLongitude,

@@ -612,11 +612,10 @@ public class GtfsDataReadServices :
 
         if (stopMonitoring is { Count: > 0 })
         {
-            // The last row is used as the trip's reference, and its TripId is used as the key in
-            // TripState. The else branch looks TripState up by vehicleLabel instead, so it only
-            // finds an entry when a trip id equals the vehicle label.
+            // The last row is used as the trip's reference, kept in TripState under the vehicle
+            // label, so that the else branch finds it when the vehicle has no rows.
             sampleStop = stopMonitoring.Last();
-            TripState.AddOrUpdate(sampleStop.TripId, sampleStop, (_, _) => sampleStop);
+            TripState.AddOrUpdate(vehicleLabel, sampleStop, (_, _) => sampleStop);
         }
         else
         {
@@ -688,7 +687,7 @@ public class GtfsDataReadServices :
                 // Scheduled stops before the first stop in the incoming list are never added. This
                 // matters mostly when DetectDetour feeds the whole trip instead of starting at
                 // currentStopIndex. It assumes the incoming list is ordered by StopSequence.
-                if (scheduled.StopSequence < stopMonitoring.First().StopSequence) continue;
+                if (scheduled.StopSequence < (stopMonitoring.FirstOrDefault() ?? sampleStop).StopSequence) continue;
 
                 var stopMonitoringDto = sampleStop.CreateBaseClone();
                 stopMonitoringDto.IsRealtime = false;
@@ -790,30 +789,37 @@ public class GtfsDataReadServices :
             return stopMonitoringList;
         }
 
-        var stop = stopMonitoringList.First();
-        // The shape and the reference position both come from the first row. This assumes every
-        // row in the list belongs to the same trip.
-        var shapeInfo = await LoadShapeInfoAsync(stop.TripKey);
-
-        var shapes = shapeInfo.Select(x => new ShapePoint(x.Latitude, x.Longitude, x.Distance)).ToList();
-        var stopShape = new ShapePoint(stop.StopLatitude, stop.StopLongitude);
-        var currentStopDistance = DistanceHelper.GetShapePointDistance(stopShape, shapes);
-
-        foreach (var item in stopMonitoringList)
+        var result = new List<StopMonitoringDto>();
+        // Each vehicle's rows are measured against its own trip: the shape and the reference
+        // position come from the vehicle's first row.
+        foreach (var vehicleRows in stopMonitoringList.GroupBy(x => x.VehicleLabel))
         {
-            // Remaining distance is set only for stops at or after the vehicle's current stop
-            // sequence. Any negative result is clamped to 0, and positive results are rounded to
-            // whole units of ShapeDistTravelled.
-            if (item.StopSequence >= item.CurrentStopSequence)
+            var stop = vehicleRows.First();
+            var shapeInfo = await LoadShapeInfoAsync(stop.TripKey);
+
+            var shapes = shapeInfo.Select(x => new ShapePoint(x.Latitude, x.Longitude, x.Distance)).ToList();
+            var stopShape = new ShapePoint(stop.StopLatitude, stop.StopLongitude);
+            var currentStopDistance = DistanceHelper.GetShapePointDistance(stopShape, shapes);
+
+            foreach (var item in vehicleRows)
             {
-                var remainingDistance = item.ShapeDistTravelled - currentStopDistance;
-                if (remainingDistance < 0) remainingDistance = 0;
-                item.RemainingDistance = remainingDistance > 0 ? Math.Round(remainingDistance.Value) : remainingDistance;
+                // Remaining distance is set only for stops at or after the vehicle's current stop
+                // sequence. Any negative result is clamped to 0, and positive results are rounded to
+                // whole units of ShapeDistTravelled.
+                if (item.StopSequence >= item.CurrentStopSequence)
+                {
+                    var remainingDistance = item.ShapeDistTravelled - currentStopDistance;
+                    if (remainingDistance < 0) remainingDistance = 0;
+                    item.RemainingDistance = remainingDistance > 0 ? Math.Round(remainingDistance.Value) : remainingDistance;
+                }
             }
+
+            // A new list is returned, each vehicle's rows together in stop-sequence order; the
+            // input list is not reordered.
+            result.AddRange(vehicleRows.OrderBy(x => x.StopSequence));
         }
 
-        // A new sorted list is returned, and the input list is not reordered.
-        return stopMonitoringList.OrderBy(x => x.StopSequence).ToList();
+        return result;
     }
 
     private void RepairArrivalTimes(IList<StopMonitoringDto> stops)
@@ -865,7 +871,7 @@ public class GtfsDataReadServices :
             //check if last stop, fix when last stop is missing
             if (i == stops.Count -1 && current.ArrivalMin < -10)
             {
-                TripState.TryRemove(current.TripId, out _);
+                TripState.TryRemove(current.VehicleLabel, out _);
             }
         }
     }

@@ -441,6 +441,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
             var wheelChairBoardingCol = csv.GetOptionalOrdinal("wheelchair_boarding");
             var levelIdCol = csv.GetOptionalOrdinal("level_id");
             var platformCodeCol = csv.GetOptionalOrdinal("platform_code");
+            var parentStationCol = csv.GetOptionalOrdinal("parent_station");
 
             // Stops are not filtered by agency. Every row is yielded.
             while (await csv.ReadAsync(cancellationToken))
@@ -458,6 +459,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
                 string? timezone = csv.GetNullableString(stopTimezoneCol);
                 string? levelId = csv.GetNullableString(levelIdCol);
                 string? platformCode = csv.GetNullableString(platformCodeCol);
+                string? parentStation = csv.GetNullableString(parentStationCol);
 
                 LocationType? locationType = csv.GetNullableString(locationTypeCol).ToNullableInteger().ToEnum(LocationType.Stop);
                 int? wheelChairBoarding = csv.GetNullableString(wheelChairBoardingCol).ToNullableInteger();
@@ -473,7 +475,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
                     LevelId = levelId,
                     LocationType = locationType.ToString(),
                     Longitude = lon,
-                    ParentStation = null,
+                    ParentStation = parentStation,
                     PlatformCode = platformCode,
                     Timezone = timezone,
                     Url = url,

@@ -282,12 +282,14 @@ public class GtfsStaticStore : IGtfsStaticStore
         // earlier ones.
         await foreach (var s in repo.Stops.AsNoTracking().AsAsyncEnumerable())
         {
-            // ConstructParentStop looks up the parent in _stopsById, which at this point is still
-            // the table from the previous refresh, or empty on the first run. So ParentStop is
-            // null on the first load, and afterwards it points to an old StopDto instance.
             var stop = ConstructStop(rules).Invoke(s);
             byId[s.Id] = stop;
             byPk[s.StopPk] = stop;
+        }
+        // Parents are resolved once every row is in, from the table being built.
+        foreach (var stop in byPk.Values)
+        {
+            stop.ParentStop = ConstructParentStop(stop, byId);
         }
 
         Volatile.Write(ref _stopsById, byId.ToFrozenDictionary());
@@ -776,19 +778,17 @@ public class GtfsStaticStore : IGtfsStaticStore
 				NormalizedTtsName = s.TtsName?.Normalize(rules, _operatorSettings.ModifyStopName),
 				NormalizedParentStation = s.ParentStation?.Normalize(rules, _operatorSettings.ModifyStopName),
 			};
-    		stop.ParentStop = ConstructParentStop(s);
 			return stop;
 		};
 	}
 
-    private StopDto? ConstructParentStop(StopDto stop)
+    private StopDto? ConstructParentStop(StopDto stop, Dictionary<string, StopDto> stopsById)
     {
         StopDto? parentStop = null;
-		// Blank parent ids give no parent. The lookup uses the previous table, as noted in
-		// UpdateStopsAsync.
+		// Blank parent ids give no parent.
 		if (!string.IsNullOrWhiteSpace(stop.ParentStation))
 		{
-			_stopsById.TryGetValue(stop.ParentStation, out parentStop);
+			stopsById.TryGetValue(stop.ParentStation, out parentStop);
 		}
 		return parentStop;
     }
