@@ -19,9 +19,6 @@ public class ReadFixture : IAsyncLifetime
         await Db.ImportTestFeedAsync();
         GtfsDatabase.Scalar("INSERT INTO gtfs.route (id, agency_id, agency_pk, short_name, long_name, type, create_date) SELECT r.id, r.agency_id, a.agency_pk, r.short_name, r.long_name, 'Bus', now() FROM gtfs.agency a, "
             + "(VALUES ('20', 'A1', '20', 'Twintig'), ('3', 'A1', '3', 'Drie')) r(id, agency_id, short_name, long_name) WHERE a.id = 'A1'");
-        // The feed's transfers (S1: MinimumTime 120 s, S2: NotPossible), where the import has left them out.
-        GtfsDatabase.Scalar("INSERT INTO gtfs.transfer (from_stop_id, to_stop_id, transfer_type, minimum_transfer_time) SELECT * FROM "
-            + "(VALUES ('S1', 'S1', 'MinimumTime', 120), ('S2', 'S2', 'NotPossible', NULL)) t WHERE NOT EXISTS (SELECT 1 FROM gtfs.transfer)");
         await new GtfsStaticDataWriteServices(Db.WriteFactory, Db.OperatorSettingsProvider, Db.LoggerFactory).RunInitialScriptsAsync(false);
         var writer = new GTFSRealTimeDataWriteServices(Db.WriteFactory, Db.OperatorSettingsProvider, Db.LoggerFactory);
         Assert.True((await writer.SaveRealTimeDataAsync(TestSnapshot.Build(TestSnapshot.UnixNow))).IsSuccess);

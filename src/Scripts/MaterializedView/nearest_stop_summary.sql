@@ -1,4 +1,3 @@
-CREATE INDEX IF NOT EXISTS stop_point_idx ON gtfs.stop USING gist (point(longitude, latitude));
 CREATE MATERIALIZED VIEW IF NOT EXISTS gtfs.nearest_stop_summary AS
 SELECT s.id AS stop_id,
        n.id AS nearest_stop_id,

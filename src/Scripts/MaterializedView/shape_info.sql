@@ -18,4 +18,3 @@ WITH p AS (
 SELECT t.id AS trip_id, t.trip_pk, d.sequence, d.latitude, d.longitude, d.distance
 FROM gtfs.trip t
 JOIN d ON d.id = t.shape_id;
-CREATE INDEX IF NOT EXISTS shape_info_trip_pk_idx ON gtfs.shape_info (trip_pk, sequence);

@@ -19,4 +19,3 @@ CREATE TABLE IF NOT EXISTS gtfs.entity_selector (
     schedule_relationship text,
     create_date timestamp
 );
-CREATE INDEX IF NOT EXISTS entity_selector_alert_pk_idx ON gtfs.entity_selector (alert_pk);

@@ -15,5 +15,3 @@ CREATE TABLE IF NOT EXISTS gtfs.stop_time (
     timepoint_type text,
     PRIMARY KEY (trip_id, stop_sequence)
 );
-CREATE INDEX IF NOT EXISTS stop_time_trip_pk_idx ON gtfs.stop_time (trip_pk, stop_sequence);
-CREATE INDEX IF NOT EXISTS stop_time_stop_id_idx ON gtfs.stop_time (stop_id);

@@ -16,5 +16,3 @@ CREATE TABLE IF NOT EXISTS gtfs.stop_time_update (
     trip_update_pk bigint,
     create_date timestamp
 );
-CREATE INDEX IF NOT EXISTS stop_time_update_trip_update_pk_idx ON gtfs.stop_time_update (trip_update_pk);
-CREATE INDEX IF NOT EXISTS stop_time_update_feed_idx ON gtfs.stop_time_update (realtime_feed_id, trip_update_id);

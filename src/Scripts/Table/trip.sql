@@ -16,4 +16,3 @@ CREATE TABLE IF NOT EXISTS gtfs.trip (
     create_date timestamp,
     last_update timestamp
 );
-CREATE INDEX IF NOT EXISTS trip_route_id_idx ON gtfs.trip (route_id);

@@ -10,4 +10,3 @@ CREATE TABLE IF NOT EXISTS gtfs.trip_endpoint (
     last_arrival_time time,
     last_arrival_seconds integer
 );
-CREATE INDEX IF NOT EXISTS trip_endpoint_trip_pk_idx ON gtfs.trip_endpoint (trip_pk);

@@ -18,6 +18,3 @@ CREATE TABLE IF NOT EXISTS gtfs.trip_update (
     version text,
     create_date timestamp
 );
-CREATE INDEX IF NOT EXISTS trip_update_id_idx ON gtfs.trip_update (id);
-CREATE INDEX IF NOT EXISTS trip_update_trip_id_idx ON gtfs.trip_update (trip_id);
-CREATE INDEX IF NOT EXISTS trip_update_feed_idx ON gtfs.trip_update (realtime_feed_id);

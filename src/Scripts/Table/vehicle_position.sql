@@ -27,5 +27,3 @@ CREATE TABLE IF NOT EXISTS gtfs.vehicle_position (
     version text,
     create_date timestamp
 );
-CREATE INDEX IF NOT EXISTS vehicle_position_label_idx ON gtfs.vehicle_position (vehicle_label, timestamp);
-CREATE INDEX IF NOT EXISTS vehicle_position_feed_idx ON gtfs.vehicle_position (realtime_feed_id);
