@@ -684,9 +684,10 @@ public class GtfsDataReadServices :
                 if (!seenStopIds.Add(scheduled.StopId))
                     continue;
 
-                // Scheduled stops before the first stop in the incoming list are never added. This
-                // matters mostly when DetectDetour feeds the whole trip instead of starting at
-                // currentStopIndex. It assumes the incoming list is ordered by StopSequence.
+                // Scheduled stops before the first stop in the incoming list (or, when it is empty,
+                // before the last known stop) are never added. This matters mostly when DetectDetour
+                // feeds the whole trip instead of starting at currentStopIndex. It assumes the
+                // incoming list is ordered by StopSequence.
                 if (scheduled.StopSequence < (stopMonitoring.FirstOrDefault() ?? sampleStop).StopSequence) continue;
 
                 var stopMonitoringDto = sampleStop.CreateBaseClone();
