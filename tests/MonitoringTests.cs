@@ -143,6 +143,8 @@ public class MonitoringTests
     public async Task LoadStaticStopMonitoringAsync_GivesNextArrivalsUpToLimit()
     {
         await SetUpAsync();
+        // T2, at 23:50 and after midnight, would join the next arrivals late in the day.
+        Execute("DELETE FROM gtfs.stop_time WHERE trip_id = 'T2'");
 
         var rows = await Services().LoadStaticStopMonitoringAsync(new Dictionary<string, string> { ["CENTRAAL STATION"] = "CS" }, 3);
 

@@ -40,19 +40,22 @@ public class ReadTests(ReadFixture fixture) : IClassFixture<ReadFixture>
     readonly GtfsDataReadServices _services = fixture.Services;
     static readonly Dictionary<string, string> Rules = GtfsDatabase.Rules;
     static TimeSpan At(int seconds) => TimeSpan.FromSeconds(TestFeed.Now + seconds);
+    static TimeOnly TimeOfDay(int seconds) => TimeOnly.MinValue.Add(At(seconds));
 
     [Fact]
     public async Task ConnectionRoutes_OtherRoutesAtStop_InDepartureOrder()
     {
-        // At S1 after R1 arrives: T3 of R2 (+30 s realtime delay), then T10 of R10.
+        // At S1 after R1 arrives: T3 of R2 (+30 s realtime delay), then T10 of R10, in the order of their
+        // times of day: T10 comes first while it leaves after midnight and T3 before.
         var sync = _services.LoadConnectionRoutes("R1", "S1", At(0));
         var async = await _services.LoadConnectionRoutesAsync("R1", "S1", At(0));
-        Assert.Equal(["T3", "T10"], sync.Select(x => x.TripId));
-        Assert.Equal(["T3", "T10"], async.Select(x => x.TripId));
-        var t3 = sync[0];
+        string[] order = TimeOfDay(630) < TimeOfDay(2100) ? ["T3", "T10"] : ["T10", "T3"];
+        Assert.Equal(order, sync.Select(x => x.TripId));
+        Assert.Equal(order, async.Select(x => x.TripId));
+        var t3 = sync.Single(x => x.TripId == "T3");
         Assert.Equal(("R2", "2", "Agency One", 3, 30), (t3.RouteId, t3.RouteShortName, t3.AgencyName, t3.RouteType, t3.DepartureDelay));
-        Assert.Equal(TimeOnly.FromTimeSpan(At(630)), t3.ExpectedDepartureTime);
-        Assert.Equal(0, sync[1].RouteType);
+        Assert.Equal(TimeOfDay(630), t3.ExpectedDepartureTime);
+        Assert.Equal(0, sync.Single(x => x.TripId == "T10").RouteType);
     }
 
     [Fact]
@@ -147,7 +150,7 @@ public class ReadTests(ReadFixture fixture) : IClassFixture<ReadFixture>
 
         var stops = _services.LoadTripStopInfo(Rules, "T1");
         Assert.Equal(["S1 - CENTRAAL STATION", "S2 - DAM", "S3 - NOORD"], stops.Select(x => x.StopName));
-        Assert.Equal(TimeOnly.FromTimeSpan(At(360)), stops[1].DepartureTime);
+        Assert.Equal(TimeOfDay(360), stops[1].DepartureTime);
         Assert.Equal(3, (await _services.LoadTripStopInfoAsync(Rules, "T2")).Count);
 
         var byRoute = await _services.LoadTripStopInfoByRouteAsync(Rules, "R2");

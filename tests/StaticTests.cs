@@ -32,7 +32,7 @@ public class StaticTests
     {
         await Db.ImportTestFeedAsync();
         var first = Keys();
-        Assert.EndsWith(";10;4;2;2;1", first);
+        Assert.EndsWith(";10;4;3;2;1", first);
         Assert.Equal(6L, GtfsDatabase.Count("stop"));
         Assert.Equal("ST", GtfsDatabase.Scalar("SELECT parent_station FROM gtfs.stop WHERE id = 'S1'"));
 
@@ -206,7 +206,7 @@ public class StaticTests
         Assert.False(store.IsServiceActiveOnDate("WD", today.AddDays(2)));
         Assert.False(store.IsServiceActiveOnDate("WD", today.AddDays(31)));
         Assert.True(store.IsServiceActiveOnDate("EXTRA", today));
-        Assert.False(store.IsServiceActiveOnDate("EXTRA", today.AddDays(1)));
+        Assert.False(store.IsServiceActiveOnDate("EXTRA", today.AddDays(-1)));
 
         var t1 = store.TripsById["T1"].TripPk;
         var t2 = store.TripsById["T2"].TripPk;

@@ -6,17 +6,32 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 /// <summary>
 /// A small GTFS feed built in memory: two agencies, three routes, stops with a parent station,
 /// trips around the current time (UTC) and one over midnight, calendar and calendar dates, shapes,
-/// transfers and feed info.
+/// transfers and feed info. A2's extra service runs today and tomorrow, so that T10 also runs on A2's
+/// own date (Amsterdam) in the last hours of the UTC day.
 /// </summary>
 public static class TestFeed
 {
-    public static readonly DateOnly Today = DateOnly.FromDateTime(DateTime.UtcNow);
+    /// <summary>
+    /// The time the feed is built around (UTC). A run begun in the last minute of the day waits
+    /// for the next day, so that the database's date stays the feed's date until the run ends.
+    /// </summary>
+    static readonly DateTime Start = Started();
+
+    public static readonly DateOnly Today = DateOnly.FromDateTime(Start);
 
     /// <summary>
     /// Seconds after midnight of the current minute, at least 300 so that T1, under way at this
     /// time, leaves its first stop five minutes earlier on the same day.
     /// </summary>
-    public static readonly int Now = Math.Max(300, (int)DateTime.UtcNow.TimeOfDay.TotalSeconds / 60 * 60);
+    public static readonly int Now = Math.Max(300, (int)Start.TimeOfDay.TotalSeconds / 60 * 60);
+
+    static DateTime Started()
+    {
+        var left = TimeSpan.FromDays(1) - DateTime.UtcNow.TimeOfDay;
+        if (left < TimeSpan.FromMinutes(1))
+            Thread.Sleep(left + TimeSpan.FromSeconds(1));
+        return DateTime.UtcNow;
+    }
 
     public static string Time(int seconds) => $"{seconds / 3600:00}:{seconds / 60 % 60:00}:{seconds % 60:00}";
 
@@ -74,6 +89,7 @@ public static class TestFeed
                 service_id,date,exception_type
                 WD,{Date(Today.AddDays(2))},2
                 EXTRA,{Date(Today)},1
+                EXTRA,{Date(Today.AddDays(1))},1
                 """,
             ["shapes.txt"] = """
                 shape_id,shape_pt_lat,shape_pt_lon,shape_pt_sequence,shape_dist_traveled
