@@ -1,9 +1,11 @@
 using System.Collections.Frozen;
 using Microsoft.Extensions.Caching.Memory;
+using Npgsql;
 using Prireto.Common.Abstractions.Caching;
 using Prireto.Common.DataAccess.Base;
 using Prireto.Integration.GTFS.DataAccess.Domain;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode;
+using Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode.Realtime;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services;
 using Prireto.Integration.GTFS.Domain;
@@ -58,6 +60,17 @@ public class RealtimeTests
         empty.VehiclePositionFeed.Header.Timestamp = empty.TripUpdateFeed.Header.Timestamp = null;
         Assert.True((await Writer.SaveRealTimeDataAsync(empty)).IsSuccess);
         Assert.Equal(2L, Count("realtime_feed"));
+
+        // A container with one of the two feeds saves that feed's rows.
+        var updatesOnly = TestSnapshot.Build(now + 60);
+        updatesOnly.VehiclePositionFeed = null;
+        var positionsOnly = TestSnapshot.Build(now + 120);
+        positionsOnly.TripUpdateFeed = null;
+        foreach (var container in new[] { updatesOnly, positionsOnly })
+            Assert.True((await Writer.SaveRealTimeDataAsync(container)).IsSuccess);
+        const string last = "(SELECT max(id) FROM gtfs.realtime_feed)";
+        Assert.Equal((3L, 0L, 3L, 0L), (Count($"trip_update WHERE realtime_feed_id = {last} - 1"), Count($"vehicle_position WHERE realtime_feed_id = {last} - 1"),
+            Count($"vehicle_position WHERE realtime_feed_id = {last}"), Count($"trip_update WHERE realtime_feed_id = {last}")));
     }
 
     [Fact]
@@ -166,6 +179,25 @@ public class RealtimeTests
 
         using var withoutDetour = new GtfsRealtimeDtoSaveContext(GtfsDatabase.ConnectionString, Db.LoggerFactory);
         Assert.Null(withoutDetour.NewShapes);
+
+        // A writer that fails to complete makes disposal throw; the other writers still complete.
+        var failing = new GtfsRealtimeDtoSaveContext(GtfsDatabase.ConnectionString, Db.LoggerFactory, detectDetour: true);
+        failing.VehiclePositions.Write(new() { VehicleLabel = "V8", Timestamp = 100 }, feed);
+        failing.NewShapes.Write(new() { TripId = "T8", Sequence = 1 }, feed);
+        failing.NewShapes.Write(new() { TripId = "T8", Sequence = 1 }, feed);
+        Assert.IsType<PostgresException>(Assert.Single((await Assert.ThrowsAsync<AggregateException>(
+            async () => await failing.DisposeAsync())).InnerExceptions));
+        Assert.Equal((1L, 0L), (Count("vehicle_position WHERE vehicle_label = 'V8'"), Count("new_shape WHERE trip_id = 'T8'")));
+
+        // A caller's error before completion reaches the caller; the writer is released and keeps no row.
+        await Assert.ThrowsAsync<TimeoutException>(async () =>
+        {
+            await using var positions = new VehiclePositionDtoSaveContext(
+                $"COPY gtfs.vehicle_position ({VehiclePositionDto.GetColumnList()}) FROM STDIN (FORMAT BINARY)", GtfsDatabase.ConnectionString);
+            await positions.WriteAsync(new() { VehicleLabel = "V9", Timestamp = 100 }, feed);
+            throw new TimeoutException();
+        });
+        Assert.Equal(0L, Count("vehicle_position WHERE vehicle_label = 'V9'"));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.AppCode;
 
 /// <summary>
 /// Owns one open connection and one binary COPY for its whole life. Rows go in through Write, and
-/// Complete or CompleteAsync must follow before disposal.
+/// only Complete or CompleteAsync before disposal keeps them.
 /// </summary>
 public abstract class DtoSaveContext<TDto> : IDtoSaveContext<TDto>
 {
@@ -19,10 +19,11 @@ public abstract class DtoSaveContext<TDto> : IDtoSaveContext<TDto>
     protected DtoSaveContext(string copySql, string connectionString)
     {
         // The connection is opened in the constructor, so a bad connection string fails at
-        // construction time.
+        // construction time; a rejected COPY releases it before the error is passed on.
         _connection = new NpgsqlConnection(connectionString);
         _connection.Open();
-        Writer = _connection.BeginBinaryImport(copySql);
+        try { Writer = _connection.BeginBinaryImport(copySql); }
+        catch { _connection.Dispose(); throw; }
     }
 
     /// <summary>
@@ -88,23 +89,24 @@ public abstract class DtoSaveContext<TDto> : IDtoSaveContext<TDto>
         }
     }
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
-        // Disposing without completing throws rather than releasing the connection, which forces
-        // callers to complete first.
+        // Disposing without completing cancels the import, so none of its rows are kept, and
+        // releases the connection.
         if (!_completed)
         {
-            throw new InvalidOperationException(
-                $"DisposeAsync called before CompleteAsync for {GetType().Name}");
+            _completed = true;
+            await Writer.DisposeAsync();
+            await _connection.DisposeAsync();
         }
-        return ValueTask.CompletedTask;
     }
     public void Dispose()
     {
         if (!_completed)
         {
-            throw new InvalidOperationException(
-                $"DisposeAsync called before CompleteAsync for {GetType().Name}");
+            _completed = true;
+            Writer.Dispose();
+            _connection.Dispose();
         }
     }
 }

@@ -291,11 +291,13 @@ public class GtfsDataWriteContext(
         var realtimeFeedId = await SaveRealTimeFeedInfoAsync(container, connection);
         
         // Vehicle positions and trip updates need the new feed id as their foreign key. The feed
-        // info is updated last so that it runs after both sets have been written.
+        // info is updated last so that it runs after the sets the container holds have been written.
         if (realtimeFeedId.HasValue)
         {
-            await SaveVehiclePositionsAsync(connection, container.VehiclePositionFeed, realtimeFeedId.Value);
-            await SaveTripUpdatesAsync(connection, container.TripUpdateFeed, realtimeFeedId.Value);
+            if (container.VehiclePositionFeed != null)
+                await SaveVehiclePositionsAsync(connection, container.VehiclePositionFeed, realtimeFeedId.Value);
+            if (container.TripUpdateFeed != null)
+                await SaveTripUpdatesAsync(connection, container.TripUpdateFeed, realtimeFeedId.Value);
             await UpdateRealtimeFeedInfoAsync(connection, realtimeFeedId.Value);
         }
     }

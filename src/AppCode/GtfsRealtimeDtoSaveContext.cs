@@ -77,24 +77,28 @@ public sealed class GtfsRealtimeDtoSaveContext : IAsyncDisposable, IDisposable
     /// <summary>Complete all open bulk-import contexts (synchronous).</summary>
     public void CompleteAll()
     {
+        var errors = new List<Exception>();
         foreach (var ctx in _contexts)
         {
-            // A failing writer is logged and skipped so the rest still complete; the exception is
-            // not rethrown, so callers never see it.
+            // A failing writer is logged and skipped so the rest still complete; the failures are
+            // then thrown together, so callers see that rows were not saved.
             try { ctx.Complete(); }
-            catch (Exception ex) { _logger.LogError(ex, "Complete failed for {Ctx}", ctx.GetType().Name); }
+            catch (Exception ex) { _logger.LogError(ex, "Complete failed for {Ctx}", ctx.GetType().Name); errors.Add(ex); }
         }
+        if (errors.Count > 0) throw new AggregateException(errors);
     }
 
     /// <summary>Complete all open bulk-import contexts (async).</summary>
     public async Task CompleteAllAsync()
     {
+        var errors = new List<Exception>();
         foreach (var ctx in _contexts)
         {
             // Writers are awaited one after another, never in parallel, in list order.
             try { await ctx.CompleteAsync(); }
-            catch (Exception ex) { _logger.LogError(ex, "Complete failed for {Ctx}", ctx.GetType().Name); }
+            catch (Exception ex) { _logger.LogError(ex, "Complete failed for {Ctx}", ctx.GetType().Name); errors.Add(ex); }
         }
+        if (errors.Count > 0) throw new AggregateException(errors);
     }
 
     /// <summary>
@@ -109,7 +113,8 @@ public sealed class GtfsRealtimeDtoSaveContext : IAsyncDisposable, IDisposable
         EntitySelectorCount:  EntitySelectors.Count);
 
     /// <summary>
-    /// Disposal only completes the writers, so a failed writer still lets Dispose return normally.
+    /// Disposal only completes the writers; a failed writer makes Dispose throw once the rest are
+    /// completed.
     /// </summary>
     public void Dispose() => CompleteAll();
 
