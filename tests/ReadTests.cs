@@ -178,6 +178,14 @@ public class ReadTests(ReadFixture fixture) : IClassFixture<ReadFixture>
         {
             var t3Stops = await _services.LoadStopInfoAsync(t3, "V2", Rules);
             Assert.Equal([("S1", 1), ("S4", 2), ("S9", 3)], t3Stops.Select(x => (x.StopId, x.Sequence)));
+            // Concurrent calls for the trip each get its stops once.
+            for (var round = 0; round < 50; round++)
+            {
+                var services = new GtfsDataReadServices(fixture.Db.ReadFactory, fixture.Db.OperatorSettingsProvider,
+                    new GTFSServicesSettingsProvider(fixture.Db.ServicesSettings), new(), new(), new(), fixture.Db.LoggerFactory);
+                var lists = await Task.WhenAll(Enumerable.Range(0, 8).Select(_ => Task.Run(() => services.LoadStopInfoAsync(t3, "V2", Rules))));
+                Assert.All(lists, list => Assert.Equal(["S1", "S4", "S9"], list.Select(x => x.StopId)));
+            }
         }
         finally
         {

@@ -51,12 +51,9 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
             // created before the scripts run because they target it.
             var scriptFiles = new DatabaseScriptBuilder(GetType().Assembly).Build();
                             
-            var systemDataContext = DataReadContextFactory.CreateSystemDataContext(nameof(CreateAllStructures));
+            using var systemDataContext = DataReadContextFactory.CreateSystemDataContext(nameof(CreateAllStructures));
             systemDataContext.EnsureSchemaExists(SchemaName);
             systemDataContext.RunDatabaseScripts(scriptFiles, false);
-            // Disposed by hand rather than with using, so an exception from the scripts leaves
-            // this context undisposed.
-            systemDataContext.Dispose();
         
             _logger.LogInformation("GTFSDataManagementServices.CreateAllStructures - Schema = [{schemaName}] - Finished ", SchemaName);
         }
@@ -69,10 +66,9 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
             // built.
             var scriptFiles = new DatabaseScriptBuilder(GetType().Assembly).BuildForOperator(operatorKey);
                             
-            var systemDataContext = DataReadContextFactory.CreateSystemDataContext(nameof(CreateAllStructures));
+            using var systemDataContext = DataReadContextFactory.CreateSystemDataContext(nameof(CreateAllStructures));
             systemDataContext.EnsureSchemaExists(SchemaName);
             systemDataContext.RunDatabaseScripts(scriptFiles, false);
-            systemDataContext.Dispose();
         
             _logger.LogInformation("GTFSDataManagementServices.CreateAllStructures for [{operator}] - Schema = [{schemaName}] - Finished ", operatorKey, SchemaName);
         }

@@ -49,13 +49,11 @@ public class GtfsDataManagementServices : GTFSDataReadServicesBase, IGTFSDataMan
         var builder = new DatabaseScriptBuilder(myAssembly);
         var databaseScriptFiles = builder.Build();
 
-        // The context is disposed only after the scripts succeed; an exception here skips Dispose.
-        var systemDataContext = DataReadContextFactory.CreateSystemDataContext();
+        using var systemDataContext = DataReadContextFactory.CreateSystemDataContext();
         // The schema must exist before the scripts run, since they create objects inside it.
         systemDataContext.EnsureSchemaExists(SchemaName);
 
         systemDataContext.RunDatabaseScripts(databaseScriptFiles, false);
-        systemDataContext.Dispose();
 
         _logger.LogInformation("GTFSDataManagementServices.CreateAllStructures - Schema = [{schemaName}] - Finished ", SchemaName);
     }
@@ -72,11 +70,10 @@ public class GtfsDataManagementServices : GTFSDataReadServicesBase, IGTFSDataMan
         // schema-wide build.
         var databaseScriptFiles = builder.BuildForOperator(operatorKey);
 
-        var systemDataContext = DataReadContextFactory.CreateSystemDataContext();
+        using var systemDataContext = DataReadContextFactory.CreateSystemDataContext();
         systemDataContext.EnsureSchemaExists(SchemaName);
 
         systemDataContext.RunDatabaseScripts(databaseScriptFiles, false);
-        systemDataContext.Dispose();
 
         _logger.LogInformation("GTFSDataManagementServices.CreateAllStructures for [{operator}] - Schema = [{schemaName}] - Finished ", operatorKey,
             SchemaName);

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Prireto.Common.Core;
 using Prireto.Common.Core.Extensions;
@@ -28,8 +29,8 @@ public class GtfsDataReadServices :
     IGtfsDataReadServices
 {
     /// <summary>
-    /// The data is keyed by trip id, holds the last stop row seen for each trip, and is shared
-    /// across instances.
+    /// The data is keyed by vehicle label, holds the last stop row seen for each vehicle, and is
+    /// shared across instances.
     /// </summary>
     private static readonly ConcurrentDictionary<string, StopMonitoringDto> TripState = new();
     private GtfsDataCache<long, List<StopTimeCacheItem>> _stopTimeCache;
@@ -39,7 +40,7 @@ public class GtfsDataReadServices :
     private readonly GTFSOperatorSettings _operatorSettings;
     private readonly GTFSServicesSettings _servicesSettings;
 
-    private readonly ConcurrentDictionary<string, string> _normalizedStopNameCache;
+    private readonly ConditionalWeakTable<IDictionary<string, string>, ConcurrentDictionary<string, string>> _normalizedStopNameCache;
 
     public GtfsDataReadServices(IGTFSDataReadContextFactory dataReadContextFactory,
         IGTFSOperatorSettingsProvider gtfsOperatorSettingsProvider,
@@ -56,7 +57,7 @@ public class GtfsDataReadServices :
         _logger = loggerFactory.CreateLogger<GtfsDataReadServices>();
         _operatorSettings = gtfsOperatorSettingsProvider.Get();
         _servicesSettings = gtfsServicesSettingsProvider.Get();
-        _normalizedStopNameCache = new ConcurrentDictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        _normalizedStopNameCache = new ConditionalWeakTable<IDictionary<string, string>, ConcurrentDictionary<string, string>>();
     }
 
     #region trip info
@@ -382,15 +383,14 @@ public class GtfsDataReadServices :
     /// <inheritdoc/>
     public async Task<IList<ShapeJourneyStopStop>> LoadStopInfoAsync(long tripKey, string vehicleLabel, IDictionary<string, string> rules, bool modifyStopName = false)
     {
-        // The cached list is shared between calls, and AddMissingStopsAsync adds to it in place.
-        // Later calls with the same tripKey see the stops added earlier. The key is only tripKey,
-        // so a different vehicleLabel, different rules or a different modifyStopName reuse the
-        // first result.
-        var stops = await _stopInfoCache.GetAsync(tripKey, async () =>
+        // The cached list is shared between calls, so AddMissingStopsAsync adds to a copy of it.
+        // The key is only tripKey, so a different vehicleLabel, different rules or a different
+        // modifyStopName reuse the first result.
+        var stops = (await _stopInfoCache.GetAsync(tripKey, async () =>
         {
             await using var repo = DataReadContextFactory.Create("LoadStopInfoAsync");
             return await repo.LoadStopInfoAsync(tripKey, vehicleLabel, rules,modifyStopName);
-        });
+        })).ToList();
         await AddMissingStopsAsync(tripKey, rules, stops);
         return stops;
     }
@@ -720,8 +720,8 @@ public class GtfsDataReadServices :
 
 
                     // ⚠️ trip time -> now adjust for midnight crossing
-                    var aimedDateTime = dayBase.Date
-                        .Add(scheduledTime.ToTimeSpan());
+                    var aimedDateTime = new DateTimeOffset(dayBase.Date
+                        .Add(scheduledTime.ToTimeSpan()), dayBase.Offset);
 
                     // If result falls before dayBase, shift it forward by 1 day
                     var diff = aimedDateTime - (DateTimeOffset)dayBase;
@@ -966,9 +966,9 @@ public class GtfsDataReadServices :
     {
         if (string.IsNullOrEmpty(input)) return input;
 
-        // Stop name results are cached by the input name only, ignoring case. Rules passed on
-        // later calls do not change a name that is already cached.
-        return _normalizedStopNameCache.GetOrAdd(input, key =>
+        // Stop name results are cached per rule set and by the exact input name, so another rule
+        // set or letter case is normalized on its own.
+        return _normalizedStopNameCache.GetOrCreateValue(rules).GetOrAdd(input, key =>
         {
             var normalized = key.Normalize(rules, false);
             return _operatorSettings.ModifyStopName ? normalized.ToTitleCase() : normalized;
