@@ -290,8 +290,8 @@ public class GtfsDataWriteContext(
         await using var connection = await GetOpenNpgsqlConnectionAsync();
         var realtimeFeedId = await SaveRealTimeFeedInfoAsync(container, connection);
         
-        // Vehicle positions and trip updates need the new feed id as their foreign key. The feed
-        // info is updated last so that it runs after the sets the container holds have been written.
+        // Vehicle positions and trip updates need the new feed id as their foreign key; a feed the
+        // container lacks is skipped. The feed info is updated last, after the sets are written.
         if (realtimeFeedId.HasValue)
         {
             if (container.VehiclePositionFeed != null)
