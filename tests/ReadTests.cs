@@ -1,5 +1,9 @@
+using System.Data;
+using Npgsql;
 using Prireto.Common.Core.Model.Pagination;
 using Prireto.Integration.GTFS.DataAccess.Domain;
+using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions;
+using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers;
 using Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services;
 using Prireto.Integration.GTFS.Domain;
 using Prireto.Integration.GTFS.Domain.API;
@@ -67,6 +71,29 @@ public class ReadTests(ReadFixture fixture) : IClassFixture<ReadFixture>
         // S2: NotPossible drops T1 of R1, which S3 (no rule) offers; the cancelled T2 is left out.
         Assert.Empty(await _services.LoadConnectionRoutesAsync("R2", "S2", At(0)));
         Assert.Equal(["T1"], (await _services.LoadConnectionRoutesAsync("R2", "S3", At(0))).Select(x => x.TripId));
+    }
+
+    [Fact]
+    public void RowMappers_WrapTimesPastMidnight_KeepNullLabelsAndZeroSpeeds()
+    {
+        static T MapRow<T>(string select, Func<IDataReader, T> map)
+        {
+            using var connection = new NpgsqlConnection(GtfsDatabase.ConnectionString);
+            connection.Open();
+            using var reader = new NpgsqlCommand("SELECT " + select, connection).ExecuteReader();
+            reader.Read();
+            return map(reader);
+        }
+        var route = MapRow("'A1' agency_id, '' agency_name, 'R2' route_id, '2' route_short_name, '' route_long_name, NULL::text route_shortcut, 'Bus' route_type, "
+            + "'T3' trip_id, 'S1' stop_id, 2 stop_sequence, interval '25:10' aimed_arrival_time, interval '25:11' expected_arrival_time, 60 arrival_delay, "
+            + "interval '25:10' aimed_departure_time, NULL::interval expected_departure_time, NULL::int departure_delay", r => new ConnectionRouteMapper(r).Map(r));
+        Assert.Equal((new TimeOnly(1, 10), new TimeOnly(1, 11), new TimeOnly(1, 10)), (route.AimedArrivalTime, route.ExpectedArrivalTime, route.AimedDepartureTime));
+        var vehicle = MapRow("NULL::text agency_id, NULL::text route_id, NULL::text trip_id, NULL::text stop_id, NULL::text vehicle_label, 52.0::float8 position_latitude, "
+            + "4.0::float8 position_longitude, NULL::timestamp vehicle_timestamp, NULL::text route_type, true is_active, NULL::bigint trip_pk", r => new VehiclePositionMapper(r).Map(r));
+        Assert.Null(vehicle.VehicleLabel);
+        // A vehicle standing still reads back a speed of 0 on every read.
+        var location = MapRow("52.0::float8 position_latitude, 4.0::float8 position_longitude, 0::float8 position_speed", r => { var dto = new GnssLocationDto(); dto.UpdateFrom(r); return dto; });
+        Assert.Equal(0d, location.Speed);
     }
 
     [Fact]

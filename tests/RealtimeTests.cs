@@ -71,6 +71,11 @@ public class RealtimeTests
         const string last = "(SELECT max(id) FROM gtfs.realtime_feed)";
         Assert.Equal((3L, 0L, 3L, 0L), (Count($"trip_update WHERE realtime_feed_id = {last} - 1"), Count($"vehicle_position WHERE realtime_feed_id = {last} - 1"),
             Count($"vehicle_position WHERE realtime_feed_id = {last}"), Count($"trip_update WHERE realtime_feed_id = {last}")));
+
+        // A sequence behind the table's highest id is moved up, and the save goes through.
+        GtfsDatabase.Scalar("SELECT setval(pg_get_serial_sequence('gtfs.realtime_feed', 'id'), (SELECT max(id) - 1 FROM gtfs.realtime_feed))");
+        Assert.True((await Writer.SaveRealTimeDataAsync(TestSnapshot.Build(now + 180))).IsSuccess);
+        Assert.Equal(5L, Count("realtime_feed"));
     }
 
     [Fact]

@@ -328,10 +328,18 @@ public class GtfsDataWriteContext(
         command.Parameters.AddWithValue("incrementality", (object)entity.Incrementality!);
         command.Parameters.AddWithValue("timestamp", (object)entity.Timestamp!);
 
-        var id = await command.ExecuteScalarAsync();
-        // A null id is treated as a sign that the serial sequence is out of step with the table.
-        // The sequence is moved up to MAX(id) and the same command, with the same parameters, is
-        // run once more. If that also returns null, the method returns null.
+        object? id;
+        try
+        {
+            id = await command.ExecuteScalarAsync();
+        }
+        catch (PostgresException e) when (e.SqlState == PostgresErrorCodes.UniqueViolation)
+        {
+            id = null;
+        }
+        // A null id, or an id the table already holds, is treated as a sign that the serial sequence
+        // is out of step with the table. The sequence is moved up to MAX(id) and the same command,
+        // with the same parameters, is run once more. If that also returns null, the method returns null.
         if (id == null)
         {
             await FixRealtimeFeedSequenceAsync(connection);

@@ -11,7 +11,7 @@ public static class ConnectionRouteExtensions
     public static void UpdateFrom(this ConnectionRoute thisItem, IDataRecord dataRecord)
     {
         // Read first so an empty or missing live time can be tested before parsing; an empty
-        // string leaves ExpectedArrivalTime null instead of letting TimeOnly.Parse throw.
+        // string leaves ExpectedArrivalTime null instead of letting TimeSpan.Parse throw.
         string expectedArrivalTime = dataRecord.GetTimeSpanAsString("expected_arrival_time");
 
         thisItem.RouteId = dataRecord.GetString("route_id");
@@ -24,8 +24,8 @@ public static class ConnectionRouteExtensions
         thisItem.StopSequence = dataRecord.GetInteger("stop_sequence");
         // Unlike the expected time, this is parsed unguarded, so every row must carry a scheduled
         // arrival.
-        thisItem.AimedArrivalTime = TimeOnly.Parse(dataRecord.GetTimeSpanAsString("aimed_arrival_time"));
-        thisItem.ExpectedArrivalTime = string.IsNullOrEmpty(expectedArrivalTime) ? null : TimeOnly.Parse(expectedArrivalTime);
+        thisItem.AimedArrivalTime = TimeOnly.MinValue.Add(TimeSpan.Parse(dataRecord.GetTimeSpanAsString("aimed_arrival_time")));
+        thisItem.ExpectedArrivalTime = string.IsNullOrEmpty(expectedArrivalTime) ? null : TimeOnly.MinValue.Add(TimeSpan.Parse(expectedArrivalTime));
         thisItem.ArrivalDelay = dataRecord.GetNullableInteger("arrival_delay");
         thisItem.MinTransferTime = dataRecord.GetInteger("min_transfer_time");
     }

@@ -17,11 +17,9 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
             dto.Latitude = reader.GetDouble("position_latitude");
             dto.Longitude = reader.GetDouble("position_longitude");
 
-            // Try to get the speed from the reader, default to a random number if it's 0
+            // Get the speed from the reader; a standing vehicle keeps its speed of 0
             var speed = reader.GetDouble("position_speed");
-            // A stored speed of exactly zero is replaced by a random value from 5 to 20, so the
-            // same row can produce a different speed on each read.
-            dto.Speed = speed == (double)0 ? DoubleExtensions.GetRandomNumber(5d, 20d) : speed;
+            dto.Speed = speed;
         }
     }
 }

@@ -26,11 +26,11 @@ public static class TripInfoExtExtensions
         thisItem.RouteDescription = dataRecord.GetString("route_description");
         thisItem.FirstStopSequence = dataRecord.GetInteger("first_stop_sequence");
         thisItem.FirstStopId = dataRecord.GetString("first_stop_id");
-        thisItem.FirstDepartureTime = TimeOnly.Parse(dataRecord.GetTimeSpanAsString("first_departure_time"));
+        thisItem.FirstDepartureTime = TimeOnly.MinValue.Add(TimeSpan.Parse(dataRecord.GetTimeSpanAsString("first_departure_time")));
         thisItem.FirstStopName = dataRecord.GetString("first_stop_stop_name");
         thisItem.LastStopSequence = dataRecord.GetInteger("last_stop_sequence");
         thisItem.LastStopId = dataRecord.GetString("last_stop_id");
-        thisItem.LastArrivalTime = TimeOnly.Parse(dataRecord.GetTimeSpanAsString("last_arrival_time"));
+        thisItem.LastArrivalTime = TimeOnly.MinValue.Add(TimeSpan.Parse(dataRecord.GetTimeSpanAsString("last_arrival_time")));
         thisItem.LastStopName = dataRecord.GetString("last_stop_stop_name");
     }
 }

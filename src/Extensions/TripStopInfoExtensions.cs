@@ -21,8 +21,8 @@ public static class TripStopInfoExtensions
 
         thisItem.TripId = dataRecord.GetString("trip_id");
 
-        // TimeOnly cannot hold 24:00 or later, so such timetable times fail to parse here.
-        thisItem.ArrivalTime = TimeOnly.Parse(dataRecord.GetTimeSpanAsString("arrival_time"));
-        thisItem.DepartureTime = TimeOnly.Parse(dataRecord.GetTimeSpanAsString("departure_time"));
+        // TimeOnly cannot hold 24:00 or later, so such timetable times wrap to their time of day.
+        thisItem.ArrivalTime = TimeOnly.MinValue.Add(TimeSpan.Parse(dataRecord.GetTimeSpanAsString("arrival_time")));
+        thisItem.DepartureTime = TimeOnly.MinValue.Add(TimeSpan.Parse(dataRecord.GetTimeSpanAsString("departure_time")));
     }
 }

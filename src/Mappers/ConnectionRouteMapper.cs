@@ -70,8 +70,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
             // shortcut replaces it as RouteShortName.
             var shortcut = _record.GetNullableString(_ordRouteShortcut);
 
-            // Aimed times must be non-null. A TimeSpan of 24 hours or more cannot be converted to
-            // TimeOnly and throws.
+            // Aimed times must be non-null. A TimeSpan of 24 hours or more wraps to its time of day.
             return new ConnectionRoute
             {
                 AgencyId = _record.GetString(_ordAgencyId),
@@ -85,15 +84,15 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
                 TripId = _record.GetString(_ordTripId),
                 StopId = _record.GetString(_ordStopId),
                 StopSequence = _record.GetInteger(_ordStopSequence),
-                AimedArrivalTime = TimeOnly.FromTimeSpan(_record.GetTimeSpan(_ordAimedArrivalTime)),
+                AimedArrivalTime = TimeOnly.MinValue.Add(_record.GetTimeSpan(_ordAimedArrivalTime)),
                 ExpectedArrivalTime = expectedArrival == null
                     ? null
-                    : TimeOnly.FromTimeSpan(expectedArrival.Value),
+                    : TimeOnly.MinValue.Add(expectedArrival.Value),
                 ArrivalDelay = _record.GetNullableInteger(_ordArrivalDelay),
-                AimedDepartureTime = TimeOnly.FromTimeSpan(_record.GetTimeSpan(_ordAimedDepartureTime)),
+                AimedDepartureTime = TimeOnly.MinValue.Add(_record.GetTimeSpan(_ordAimedDepartureTime)),
                 ExpectedDepartureTime = expectedDeparture == null
                     ? null
-                    : TimeOnly.FromTimeSpan(expectedDeparture.Value),
+                    : TimeOnly.MinValue.Add(expectedDeparture.Value),
                 DepartureDelay = _record.GetNullableInteger(_ordDepartureDelay),
             };
         }

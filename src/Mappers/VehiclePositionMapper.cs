@@ -58,7 +58,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
             TripId       = record.GetNullableString(_ordTripId),
             TripKey      = record.GetNullableLong(_ordTripKey),
             StopId       = record.GetNullableString(_ordStopId),
-            VehicleLabel = record.GetString(_ordVehicleLabel),
+            VehicleLabel = record.GetNullableString(_ordVehicleLabel),
             Location     = new Location { Longitude = record.GetDouble(_ordLongitude), Latitude = record.GetDouble(_ordLatitude) },
             Timestamp    = record.GetNullableDateTime(_ordTimestamp),
             RouteType    = record.GetNullableString(_ordRouteType),
