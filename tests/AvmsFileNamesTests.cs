@@ -3,7 +3,7 @@ using Xunit;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 
-/// <summary>J29.</summary>
+/// <summary>AVMS output file names: extensions and vehicle folders.</summary>
 public class AvmsFileNamesTests
 {
     [Fact]

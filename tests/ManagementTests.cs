@@ -4,7 +4,7 @@ using Xunit;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 
-/// <summary>J1–J4 through both management services.</summary>
+/// <summary>Creating and removing structures, removing data, export and import, and the stop-name map, through both management services.</summary>
 public class ManagementTests
 {
     static readonly GtfsDatabase Db = new();

@@ -10,7 +10,7 @@ using ScheduleRelationship = TransitRealtime.TripDescriptor.Types.ScheduleRelati
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 
-/// <summary>J16 stop monitoring, J17 vehicle monitoring, J24 detour vehicles.</summary>
+/// <summary>Stop monitoring, vehicle monitoring and detour vehicles.</summary>
 public class MonitoringTests
 {
     static readonly GtfsDatabase Db = new();

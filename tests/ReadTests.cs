@@ -38,7 +38,7 @@ public class ReadFixture : IAsyncLifetime
     public static long TripPk(string tripId) => Convert.ToInt64(GtfsDatabase.Scalar($"SELECT trip_pk FROM gtfs.trip WHERE id = '{tripId}'"));
 }
 
-/// <summary>J18-J23.</summary>
+/// <summary>Reads: connection routes, routes, stops, service alerts, trip info, shapes and trip stops.</summary>
 public class ReadTests(ReadFixture fixture) : IClassFixture<ReadFixture>
 {
     readonly GtfsDataReadServices _services = fixture.Services;

@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 
-/// <summary>J10–J15 and J25–J28.</summary>
+/// <summary>Realtime saves and alerts, COPY save context, state store, cleanup, vehicle positions, GTFS-RT state, last-update cache, notifications and per-key caches.</summary>
 public class RealtimeTests
 {
     static readonly GtfsDatabase Db = new();

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Tests;
 
-/// <summary>J5 import, J6 entity saves, J7 initial scripts, J8 static store, J9 NDOV matching.</summary>
+/// <summary>Static import, entity saves, initial scripts, static store and NDOV matching.</summary>
 public class StaticTests
 {
     static readonly GtfsDatabase Db = new();

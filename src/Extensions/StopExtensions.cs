@@ -8,7 +8,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
     {
         /// <summary>
         /// Maps a stored stop to its transfer object field by field. Name and WheelchairBoarding go
-        /// through OrEmpty, and the opening paragraph says missing values there become empty text;
+        /// through OrEmpty, so missing values there become empty text;
         /// every other field keeps null as it is.
         /// </summary>
         internal static StopDto ToStopDto(this MaestroDataBase.Stop source)

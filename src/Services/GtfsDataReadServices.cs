@@ -840,7 +840,7 @@ public class GtfsDataReadServices :
             // 10:00 and 10:05, the result is 10:12.
             if (i > 0 && (current.ExpectedArrivalDate == null || current.ExpectedArrivalDate <= shiftedPrevExpected))
             {
-                // Case 2: Time Drift
+                // Time drift
                 if (shiftedPrevAimed != null && shiftedPrevExpected != null)
                 {
                     // Calculate the original schedule gap (e.g. +300s)
@@ -857,7 +857,7 @@ public class GtfsDataReadServices :
                 }
             }
 
-            // 1. Calculate Sanitized Actual Time (for the NEXT stop's gap reference)
+            // Calculate Sanitized Actual Time (for this stop's ArrivalMin)
             if (current.ExpectedArrivalDate != null )
             {
                 // Rule: Actual cannot be before Aimed (Eliminates -1 min)
@@ -866,7 +866,7 @@ public class GtfsDataReadServices :
                     sanitizedActual,
                     _operatorSettings.TimeZoneInfo);
             }
-            // 4. Finalize Trackers
+            // Finalize Trackers
             shiftedPrevAimed = current.AimedArrivalDate;
             shiftedPrevExpected = current.ExpectedArrivalDate;
             //check if last stop, fix when last stop is missing
