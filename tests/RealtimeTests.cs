@@ -159,17 +159,17 @@ public class RealtimeTests
     public async Task DtoSaveContext_WritesEveryTableThroughItsWriter()
     {
         Db.ResetSchema();
-        var feed = Convert.ToInt64(GtfsDatabase.Scalar("INSERT INTO gtfs.realtime_feed (timestamp) VALUES (now()) RETURNING id"));
+        var feedId = Convert.ToInt64(GtfsDatabase.Scalar("INSERT INTO gtfs.realtime_feed (timestamp) VALUES (now()) RETURNING id"));
         var context = new GtfsRealtimeDtoSaveContext(GtfsDatabase.ConnectionString, Db.LoggerFactory, detectDetour: true);
         await using (context)
         {
-            await context.VehiclePositions.WriteAsync(new() { VehicleLabel = "V7", PositionLatitude = 52.1, Timestamp = 100, Active = true }, feed);
-            context.TripUpdates.Write(new() { Id = "TU7", RouteId = "R1", DirectionId = 1, TripStartTime = new(8, 0) }, feed);
-            await context.StopTimeUpdates.WriteAsync(new() { TripUpdateId = "TU7", StopId = "S2", ArrivalDelay = 30, ArrivalTime = 160 }, feed);
-            context.Alerts.Write(new() { Id = "AL7", End = 2, Cause = "Strike", DescriptionText = "d" }, feed);
-            await context.EntitySelectors.WriteAsync(new() { AlertId = "AL7", TripStartTime = new(8, 0), TripStartDate = TestFeed.Today }, feed);
-            context.NewShapes.Write(new() { TripId = "T1", Sequence = 1, Latitude = 52.2 }, feed);
-            await context.NewShapes.WriteAsync(new() { TripId = "T1", Sequence = 2, Latitude = 52.3 }, feed);
+            await context.VehiclePositions.WriteAsync(new() { VehicleLabel = "V7", PositionLatitude = 52.1, Timestamp = 100, Active = true }, feedId);
+            context.TripUpdates.Write(new() { Id = "TU7", RouteId = "R1", DirectionId = 1, TripStartTime = new(8, 0) }, feedId);
+            await context.StopTimeUpdates.WriteAsync(new() { TripUpdateId = "TU7", StopId = "S2", ArrivalDelay = 30, ArrivalTime = 160 }, feedId);
+            context.Alerts.Write(new() { Id = "AL7", End = 2, Cause = "Strike", DescriptionText = "d" }, feedId);
+            await context.EntitySelectors.WriteAsync(new() { AlertId = "AL7", TripStartTime = new(8, 0), TripStartDate = TestFeed.Today }, feedId);
+            context.NewShapes.Write(new() { TripId = "T1", Sequence = 1, Latitude = 52.2 }, feedId);
+            await context.NewShapes.WriteAsync(new() { TripId = "T1", Sequence = 2, Latitude = 52.3 }, feedId);
             Assert.Equal(new GtfsRealtimeSaveResult(1, 1, 1, 1, 1), context.GetResult());
         }
 
@@ -179,7 +179,7 @@ public class RealtimeTests
                      "alert WHERE \"end\" = 2 AND cause = 'Strike' AND description_text = 'd'",
                      "entity_selector WHERE alert_id = 'AL7' AND trip_start_time = '08:00' AND trip_start_date IS NOT NULL",
                      "new_shape WHERE latitude = 52.3 AND sequence = 2" })
-            Assert.Equal(1L, Count($"{where} AND realtime_feed_id = {feed}"));
+            Assert.Equal(1L, Count($"{where} AND realtime_feed_id = {feedId}"));
         Assert.Equal([52.2, 52.3], (await Read.LoadNewShapesAsync("T1")).Select(p => p.Latitude));
 
         using var withoutDetour = new GtfsRealtimeDtoSaveContext(GtfsDatabase.ConnectionString, Db.LoggerFactory);
@@ -187,9 +187,9 @@ public class RealtimeTests
 
         // A writer that fails to complete makes disposal throw; the other writers still complete.
         var failing = new GtfsRealtimeDtoSaveContext(GtfsDatabase.ConnectionString, Db.LoggerFactory, detectDetour: true);
-        failing.VehiclePositions.Write(new() { VehicleLabel = "V8", Timestamp = 100 }, feed);
-        failing.NewShapes.Write(new() { TripId = "T8", Sequence = 1 }, feed);
-        failing.NewShapes.Write(new() { TripId = "T8", Sequence = 1 }, feed);
+        failing.VehiclePositions.Write(new() { VehicleLabel = "V8", Timestamp = 100 }, feedId);
+        failing.NewShapes.Write(new() { TripId = "T8", Sequence = 1 }, feedId);
+        failing.NewShapes.Write(new() { TripId = "T8", Sequence = 1 }, feedId);
         Assert.IsType<PostgresException>(Assert.Single((await Assert.ThrowsAsync<AggregateException>(
             async () => await failing.DisposeAsync())).InnerExceptions));
         Assert.Equal((1L, 0L), (Count("vehicle_position WHERE vehicle_label = 'V8'"), Count("new_shape WHERE trip_id = 'T8'")));
@@ -199,7 +199,7 @@ public class RealtimeTests
         {
             await using var positions = new VehiclePositionDtoSaveContext(
                 $"COPY gtfs.vehicle_position ({VehiclePositionDto.GetColumnList()}) FROM STDIN (FORMAT BINARY)", GtfsDatabase.ConnectionString);
-            await positions.WriteAsync(new() { VehicleLabel = "V9", Timestamp = 100 }, feed);
+            await positions.WriteAsync(new() { VehicleLabel = "V9", Timestamp = 100 }, feedId);
             throw new TimeoutException();
         });
         Assert.Equal(0L, Count("vehicle_position WHERE vehicle_label = 'V9'"));

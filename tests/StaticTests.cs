@@ -86,8 +86,8 @@ public class StaticTests
         return collection;
     }
 
-    static string? N(string value) => value == "" ? null : value;
-    static double D(string value) => double.Parse(value, CultureInfo.InvariantCulture);
+    static string? NullIfEmpty(string value) => value == "" ? null : value;
+    static double ParseDouble(string value) => double.Parse(value, CultureInfo.InvariantCulture);
     static DateOnly Day(string value) => DateOnly.ParseExact(value, "yyyyMMdd");
 
     static TimeOfDay Time(string value)
@@ -129,28 +129,28 @@ public class StaticTests
             }), rules),
             await services.SaveShapesAsync(From<EntityCollection<Shape>, Shape>("shapes", r => new()
             {
-                Id = r["shape_id"], Latitude = D(r["shape_pt_lat"]), Longitude = D(r["shape_pt_lon"]),
-                Sequence = int.Parse(r["shape_pt_sequence"]), DistanceTravelled = D(r["shape_dist_traveled"])
+                Id = r["shape_id"], Latitude = ParseDouble(r["shape_pt_lat"]), Longitude = ParseDouble(r["shape_pt_lon"]),
+                Sequence = int.Parse(r["shape_pt_sequence"]), DistanceTravelled = ParseDouble(r["shape_dist_traveled"])
             })),
             await services.SaveStopsAsync(From<EntityCollection<Stop>, Stop>("stops", r => new()
             {
-                Id = r["stop_id"], Code = r["stop_code"], Name = r["stop_name"], Latitude = D(r["stop_lat"]), Longitude = D(r["stop_lon"]),
-                LocationType = (LocationType)int.Parse(r["location_type"]), ParentStation = N(r["parent_station"]), PlatformCode = r["platform_code"]
+                Id = r["stop_id"], Code = r["stop_code"], Name = r["stop_name"], Latitude = ParseDouble(r["stop_lat"]), Longitude = ParseDouble(r["stop_lon"]),
+                LocationType = (LocationType)int.Parse(r["location_type"]), ParentStation = NullIfEmpty(r["parent_station"]), PlatformCode = r["platform_code"]
             }), rules),
             await services.SaveTripsAsync(From<EntityCollection<Trip>, Trip>("trips", r => new()
             {
                 Id = r["trip_id"], RouteId = r["route_id"], ServiceId = r["service_id"], Headsign = r["trip_headsign"],
-                Direction = (DirectionType)int.Parse(r["direction_id"]), ShapeId = N(r["shape_id"]), BlockId = N(r["block_id"])
+                Direction = (DirectionType)int.Parse(r["direction_id"]), ShapeId = NullIfEmpty(r["shape_id"]), BlockId = NullIfEmpty(r["block_id"])
             }), rules),
             await services.SaveStopTimesAsync(From<StopTimeCollection, StopTime>("stop_times", r => new()
             {
                 TripId = r["trip_id"], StopId = r["stop_id"], StopSequence = int.Parse(r["stop_sequence"]), ArrivalTime = Time(r["arrival_time"]),
-                DepartureTime = Time(r["departure_time"]), ShapeDistTravelled = N(r["shape_dist_traveled"]) is { } d ? D(d) : null
+                DepartureTime = Time(r["departure_time"]), ShapeDistTravelled = NullIfEmpty(r["shape_dist_traveled"]) is { } d ? ParseDouble(d) : null
             })),
             await services.SaveTransfersAsync(From<TransferCollection, Transfer>("transfers", r => new()
             {
                 FromStopId = r["from_stop_id"], ToStopId = r["to_stop_id"], TransferType = (TransferType)int.Parse(r["transfer_type"]),
-                MinimumTransferTime = N(r["min_transfer_time"])
+                MinimumTransferTime = NullIfEmpty(r["min_transfer_time"])
             }))
         };
 

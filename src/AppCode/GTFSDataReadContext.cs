@@ -208,9 +208,9 @@ public class GTFSDataReadContext : GTFSDataContext
 
     public async Task<IList<ConnectionRoute>> LoadConnectionRoutesAsync(string routeId, string stopId, TimeSpan arrivalTime)
     {
-        await using var dbConnectionRoute = await GetOpenDbConnectionAsync();
+        await using var dbConnection = await GetOpenDbConnectionAsync();
 
-        return await DoLoadConnectionRoutesAsync(dbConnectionRoute, routeId, stopId, arrivalTime);
+        return await DoLoadConnectionRoutesAsync(dbConnection, routeId, stopId, arrivalTime);
     }
 
     /// <summary>
@@ -679,17 +679,17 @@ public class GTFSDataReadContext : GTFSDataContext
             parameters.Add(new NpgsqlParameter("route_type", routeType));
         }
 
-        var stopNameSubquery = sql.ToString();
+        var orConditions = sql.ToString();
         sql.Clear();
         sql.AppendLine(_serviceAlertsSql);
 
 
-        if (!string.IsNullOrEmpty(stopNameSubquery))
+        if (!string.IsNullOrEmpty(orConditions))
         {
             // "1 != 1" is false, so every appended "or ..." decides the match. For example, with
             // only a route and a stop the condition is (1 != 1 or route_id = @route_id or stop_id
             // = @stop_id).
-            sql.AppendLine($"where (1 != 1 {stopNameSubquery}) ");
+            sql.AppendLine($"where (1 != 1 {orConditions}) ");
         }
         else
         {
@@ -1015,10 +1015,10 @@ public class GTFSDataReadContext : GTFSDataContext
 
         while (reader.Read())
         {
-            var destination = new TripStopInfo();
-            destination.UpdateFrom(reader, rules, modifyStopName);
+            var tripStopInfo = new TripStopInfo();
+            tripStopInfo.UpdateFrom(reader, rules, modifyStopName);
 
-            result.Add(destination);
+            result.Add(tripStopInfo);
         }
 
         return result;
@@ -1045,10 +1045,10 @@ public class GTFSDataReadContext : GTFSDataContext
 
         while (await reader.ReadAsync())
         {
-            var destination = new TripStopInfo();
-            destination.UpdateFrom(reader, rules, modifyStopName);
+            var tripStopInfo = new TripStopInfo();
+            tripStopInfo.UpdateFrom(reader, rules, modifyStopName);
 
-            result.Add(destination);
+            result.Add(tripStopInfo);
         }
 
         return result;
@@ -1154,9 +1154,9 @@ public class GTFSDataReadContext : GTFSDataContext
             // therefore produce two separate entries.
             var key = $"{routeId}_{shapeId}";
 
-            if (!lookup.TryGetValue(key, out var route))
+            if (!lookup.TryGetValue(key, out var routeShape))
             {
-                route = new RouteShape
+                routeShape = new RouteShape
                 {
                     RouteId   = routeId,
                     RouteName = reader.IsDBNull(reader.GetOrdinal("route_name")) ? "" : reader.GetString(reader.GetOrdinal("route_name")),
@@ -1167,15 +1167,15 @@ public class GTFSDataReadContext : GTFSDataContext
                     ShapeId   = shapeId,
                     Points    = new List<Prireto.Common.Core.ShapePoint>()
                 };
-                lookup[key] = route;
+                lookup[key] = routeShape;
             }
 
             // Other trips on the same shape repeat its points, so only the group's trip adds them.
-            if (route.TripId != reader.GetString(reader.GetOrdinal("trip_id"))) continue;
+            if (routeShape.TripId != reader.GetString(reader.GetOrdinal("trip_id"))) continue;
 
             // A missing distance_travelled is kept as null rather than zero, so it can be told
             // apart from the shape's starting point.
-            route.Points.Add(new Prireto.Common.Core.ShapePoint(
+            routeShape.Points.Add(new Prireto.Common.Core.ShapePoint(
                 reader.GetDouble(reader.GetOrdinal("latitude")),
                 reader.GetDouble(reader.GetOrdinal("longitude")),
                 reader.IsDBNull(reader.GetOrdinal("distance_travelled"))

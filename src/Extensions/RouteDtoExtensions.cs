@@ -11,13 +11,13 @@ internal static class RouteDtoExtensions
         // Falls back to the long name when the description is null or empty.
         var description = !string.IsNullOrEmpty(source.Description) ? source.Description : source.LongName;
         // Gives "12 - Harbour Line", or just "12" when both texts are empty.
-        var description1 = (string.IsNullOrEmpty(description) ? source.Id : source.Id + " - " + description);
+        var routeDesc = (string.IsNullOrEmpty(description) ? source.Id : source.Id + " - " + description);
 
         return new Route
         {
             AgencyId = source.AgencyId,
             RouteColor = source.Color,
-            RouteDesc = description1,
+            RouteDesc = routeDesc,
             RouteId = source.Id,
             RouteLongName = source.LongName,
             RouteShortName = source.ShortName,

@@ -18,15 +18,15 @@ public static class StopDtoExtensions
     public static Stop ToStop(this StopDto dto, IDictionary<string, string> rules, bool modifyStopName = false)
     {
         var name = string.IsNullOrWhiteSpace(dto.NormalizedName) ? dto.Name : dto.NormalizedName;
-        var lastName = modifyStopName ? name.ToTitleCase() : name;
+        var stopName = modifyStopName ? name.ToTitleCase() : name;
 
-        lastName = lastName.Normalize(rules);
+        stopName = stopName.Normalize(rules);
 
         return new Stop
         {
             StopId = dto.Id,
             StopCode = dto.Code,
-            StopName = lastName,
+            StopName = stopName,
             TtsStopName = dto.TtsName,
             OriginalStopName = dto.Name,
             StopDesc = dto.Description,

@@ -10,7 +10,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
     public class ShapeJourneyStopStopMapper
     {
         private IDictionary<string, string> rules;
-        private bool rulesEnabled;
+        private bool modifyStopName;
 
         private readonly int _ordArrivalMin;
         private readonly int _ordStopId;
@@ -26,7 +26,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
         public ShapeJourneyStopStopMapper(IDataRecord record, IDictionary<string, string> rules, bool modifyStopName = false)
         {
             this.rules = rules;
-            this.rulesEnabled = modifyStopName;
+            this.modifyStopName = modifyStopName;
 
             _ordArrivalMin = record.GetOrdinal("arrival_min");
             _ordStopId = record.GetOrdinal("stop_id");
@@ -40,17 +40,17 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
         {
             var arrivalMin = record.GetNullableInteger(_ordArrivalMin);
 
-            var stop_name = record.GetString(_ordStopName);
+            var stopName = record.GetString(_ordStopName);
 
             // Normalization runs whether or not modifyStopName is set, so rules must not be null.
-            stop_name = stop_name.Normalize(rules, false);
+            stopName = stopName.Normalize(rules, false);
 
             // HasPassed is true exactly when arrival_min is non-null; the number itself is not
             // used.
             return new ShapeJourneyStopStop
             {
                 StopId = record.GetString(_ordStopId),
-                StopName = rulesEnabled ? stop_name.ToTitleCase() : stop_name,
+                StopName = modifyStopName ? stopName.ToTitleCase() : stopName,
                 Sequence = record.GetInteger(_ordSequence),
                 Latitude = record.GetDouble(_ordLatitude),
                 Longitude = record.GetDouble(_ordLongitude),

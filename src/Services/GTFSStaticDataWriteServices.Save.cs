@@ -32,8 +32,8 @@ public partial class GTFSStaticDataWriteServices:GTFSDataWriteServiceBase, IGTFS
             // that follows.
             using var repo = DataWriteContextFactory.Create();
             
-            foreach(var x in rows)
-                repo.Agencies.AddOrUpdate(x.ToAgencyDto());
+            foreach(var agency in rows)
+                repo.Agencies.AddOrUpdate(agency.ToAgencyDto());
             // Nothing reaches the database until this call; an exception here means none of the
             // agencies are saved.
             repo.SaveChanges();
@@ -61,8 +61,8 @@ public partial class GTFSStaticDataWriteServices:GTFSDataWriteServiceBase, IGTFS
             stopWatch.Start();
             await using var repo = DataWriteContextFactory.Create();
             
-            foreach(var x in agencyList)
-                repo.Agencies.AddOrUpdate(x.ToAgencyDto());
+            foreach(var agency in agencyList)
+                repo.Agencies.AddOrUpdate(agency.ToAgencyDto());
             await repo.SaveChangesAsync();
 
             stopWatch.Stop();
@@ -89,9 +89,9 @@ public partial class GTFSStaticDataWriteServices:GTFSDataWriteServiceBase, IGTFS
             stopWatch.Start();
             using var repo = DataWriteContextFactory.Create();
             
-            foreach(var x in rows)
+            foreach(var calendar in rows)
             {
-                var dto = x.ToCalendarDto();
+                var dto = calendar.ToCalendarDto();
                 // Calendars are matched on ServiceId rather than a key. Two input rows with the
                 // same ServiceId target the same record.
                 repo.Calendars.AddOrUpdateWithCriteria(dto, x => x.ServiceId == dto.ServiceId); //No unique id
@@ -120,9 +120,9 @@ public partial class GTFSStaticDataWriteServices:GTFSDataWriteServiceBase, IGTFS
             stopWatch.Start();
             await using var repo = DataWriteContextFactory.Create();
             
-            foreach(var x in calendarList)
+            foreach(var calendar in calendarList)
             {
-                var dto = x.ToCalendarDto();
+                var dto = calendar.ToCalendarDto();
                 repo.Calendars.AddOrUpdateWithCriteria(dto, x => x.ServiceId == dto.ServiceId); //No unique id
             }
             await repo.SaveChangesAsync();

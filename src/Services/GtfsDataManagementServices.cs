@@ -94,14 +94,14 @@ public class GtfsDataManagementServices : GTFSDataReadServicesBase, IGTFSDataMan
         // The CSV header line is used verbatim as the COPY column list, so its names must match
         // the table columns.
         var firstLine = File.ReadLines(filepath).First();
-        var fullyFilePath = Path.GetFullPath(filepath);
+        var fullFilePath = Path.GetFullPath(filepath);
 
         var fileName = Common.Core.Utils.FileHelper.GetShortFileNameWithoutExtension(filepath);
         // COPY FROM reads the path on the database server, so the file must be reachable there
         // under the same full path. Single quotes in the path are doubled to keep the SQL literal
         // intact.
         var copyScript = $"COPY {SchemaName}.{fileName}({firstLine}) " +
-                         $"FROM '{fullyFilePath.Replace("'", "''")}' (FORMAT CSV, HEADER true, QUOTE '\"', ESCAPE '\\');";
+                         $"FROM '{fullFilePath.Replace("'", "''")}' (FORMAT CSV, HEADER true, QUOTE '\"', ESCAPE '\\');";
 
         var databaseScriptFile = new DatabaseScriptFile
         {

@@ -543,8 +543,8 @@ public class GtfsDataReadServices :
         // context.
         foreach (var route in routes)
         {
-            var routeDestinationsAsync = await LoadRouteDestinationsAsync(rules, route.RouteId);
-            destinations.AddRange(routeDestinationsAsync);
+            var routeDestinations = await LoadRouteDestinationsAsync(rules, route.RouteId);
+            destinations.AddRange(routeDestinations);
         }
         var tripIds = destinations.Select(d => d.TripId).ToArray();
         var allStops = await repo.LoadTripStopInfoByRouteAsync(tripIds, rules, _operatorSettings.ModifyStopName);
@@ -799,8 +799,8 @@ public class GtfsDataReadServices :
             var shapeInfo = await LoadShapeInfoAsync(stop.TripKey);
 
             var shapes = shapeInfo.Select(x => new ShapePoint(x.Latitude, x.Longitude, x.Distance)).ToList();
-            var stopShape = new ShapePoint(stop.StopLatitude, stop.StopLongitude);
-            var currentStopDistance = DistanceHelper.GetShapePointDistance(stopShape, shapes);
+            var stopPoint = new ShapePoint(stop.StopLatitude, stop.StopLongitude);
+            var currentStopDistance = DistanceHelper.GetShapePointDistance(stopPoint, shapes);
 
             foreach (var item in vehicleRows)
             {
@@ -877,7 +877,7 @@ public class GtfsDataReadServices :
         }
     }
 
-    private async Task AddMissingStopsAsync(long tripId, IDictionary<string, string> rules,
+    private async Task AddMissingStopsAsync(long tripPk, IDictionary<string, string> rules,
         IList<ShapeJourneyStopStop> stops)
     {
         try
@@ -886,13 +886,13 @@ public class GtfsDataReadServices :
             if (firstRealtimeStopId == null) return;
 
             var stopTimes = await _stopTimeCache.GetAsync(
-                tripId,
+                tripPk,
                 async () =>
                 {
                     await using var repo = DataReadContextFactory.Create("AddMissingStopsAsync");
                     var stopTimes = await repo.StopTimes
                         .AsNoTracking()
-                        .Where(x => x.TripPk == tripId)
+                        .Where(x => x.TripPk == tripPk)
                         .OrderBy(x => x.StopSequence)
                         .Select(x => new StopTimeCacheItem(
                             x.StopSequence,
@@ -942,7 +942,7 @@ public class GtfsDataReadServices :
             {
                 if (seenStopIds.Contains(scheduled.StopId)) continue;
 
-                var stopNameInput = NormalizeStopName(scheduled.StopName, rules);
+                var normalizedStopName = NormalizeStopName(scheduled.StopName, rules);
                 
                 stops.Add(new ShapeJourneyStopStop()
                 {
@@ -951,7 +951,7 @@ public class GtfsDataReadServices :
                     Longitude = scheduled.StopLongitude,
                     Sequence = scheduled.StopSequence,
                     StopId = scheduled.StopId,
-                    StopName = _operatorSettings.ModifyStopName ? stopNameInput.ToTitleCase() : stopNameInput
+                    StopName = _operatorSettings.ModifyStopName ? normalizedStopName.ToTitleCase() : normalizedStopName
                 });
             }
             return;

@@ -109,21 +109,21 @@ public sealed class GtfsRealtimeStateStore : IGtfsRealtimeStateReader, IGtfsReal
     /// </summary>
     public void UpdateTripUpdates(IReadOnlyList<MTTripUpdate> items)
     {
-        List<MTTripUpdate> filter = items
+        List<MTTripUpdate> knownUpdates = items
             .Where(x => (!string.IsNullOrWhiteSpace(x.TripRouteId) && _staticStore.TripInfoByRouteId.ContainsKey(x.TripRouteId))||
                         (!string.IsNullOrWhiteSpace(x.TripId) && _staticStore.TripsById.TryGetValue(x.TripId, out var trip) && _staticStore.TripInfoByTripPk.ContainsKey(trip.TripPk)))
             .ToList();
 
         // Within each key, the update with the latest Timestamp wins. For timestamps 5, 9, 7 on
         // one (route, trip) pair, the entry with 9 is kept.
-        var newByRoute = filter
+        var newByRoute = knownUpdates
             .Where(x => !string.IsNullOrWhiteSpace(x.TripRouteId) && !string.IsNullOrWhiteSpace(x.TripId))
             .OrderBy(x => x.Timestamp)
             .GroupBy(x => (x.TripRouteId, x.TripId))
             .Select(g => g.Last())
             .ToFrozenDictionary(x => (x.TripRouteId, x.TripId));
 
-        var newByVehicleLabel = filter
+        var newByVehicleLabel = knownUpdates
             .Where(x => !string.IsNullOrWhiteSpace(x.VehicleLabel) && !string.IsNullOrWhiteSpace(x.TripId))
             .OrderBy(x => x.Timestamp)
             .GroupBy(x => (x.VehicleLabel, x.TripId!))
@@ -131,7 +131,7 @@ public sealed class GtfsRealtimeStateStore : IGtfsRealtimeStateReader, IGtfsReal
             .ToFrozenDictionary(x => (x.VehicleLabel, x.TripId!));
 
         // A VehicleId of 0 is treated like a missing id and is never indexed.
-        var newByVehicleId = filter
+        var newByVehicleId = knownUpdates
             .Where(x => x.VehicleId is {} && x.VehicleId.Value != 0 && !string.IsNullOrWhiteSpace(x.TripId))
             .OrderBy(x => x.Timestamp)
             .GroupBy(x => (x.VehicleId!.Value, x.TripId!))
@@ -141,7 +141,7 @@ public sealed class GtfsRealtimeStateStore : IGtfsRealtimeStateReader, IGtfsReal
         // Each trip pairs at most one update without ModifiedTrip (Original) with one that has it
         // (Modified). If more than one of a kind exists, the first in input order is taken, not
         // the newest.
-        var newGroups = filter
+        var newGroups = knownUpdates
             .Where(x => !string.IsNullOrWhiteSpace(x.TripId))
             .GroupBy(x => x.TripId)
             .Select(g =>

@@ -24,7 +24,7 @@ using ShapePoint = Prireto.Common.Core.ShapePoint;
 /// </summary>
 public class GtfsStaticStore : IGtfsStaticStore
 {
-    private IGTFSDataReadContextFactory io;
+    private IGTFSDataReadContextFactory _dataReadContextFactory;
     
     private FrozenDictionary<string, AgencyDto> _agenciesById;
     private FrozenDictionary<string, RouteDto> _routesById;
@@ -58,7 +58,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
 	public GtfsStaticStore(IGTFSDataReadContextFactory dataReadContextFactory, IGTFSOperatorSettingsProvider operatorSettingsProvider, ILoggerFactory loggerFactory)
 	{
-        io = dataReadContextFactory;
+        _dataReadContextFactory = dataReadContextFactory;
         
         _agenciesById = FrozenDictionary<string, AgencyDto>.Empty;
         _routesById = FrozenDictionary<string, RouteDto>.Empty;
@@ -231,7 +231,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateAgenciesAsync()
     {
-        await using var repo = io.Create(nameof(UpdateAgenciesAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateAgenciesAsync));
         
         var stopwatch = Stopwatch.StartNew();
         // Grouping by Id and taking the first row avoids the duplicate-key exception that
@@ -246,7 +246,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateRoutesAsync(IDictionary<string, string> rules, bool useNdov = false)
     {
-        await using var repo = io.Create(nameof(UpdateRoutesAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateRoutesAsync));
         
         var stopwatch = Stopwatch.StartNew();
         if (useNdov)
@@ -269,7 +269,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateStopsAsync(IDictionary<string, string> rules, bool useNdov = false)
     {
-        await using var repo = io.Create(nameof(UpdateStopsAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateStopsAsync));
         
         var stopwatch = Stopwatch.StartNew();
         if (useNdov)
@@ -289,7 +289,7 @@ public class GtfsStaticStore : IGtfsStaticStore
         // Parents are resolved once every row is in, from the table being built.
         foreach (var stop in byPk.Values)
         {
-            stop.ParentStop = ConstructParentStop(stop, byId);
+            stop.ParentStop = FindParentStop(stop, byId);
         }
 
         Volatile.Write(ref _stopsById, byId.ToFrozenDictionary());
@@ -302,7 +302,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateTripsAsync(IDictionary<string, string> rules)
     {
-        await using var repo = io.Create(nameof(UpdateTripsAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateTripsAsync));
         
         var stopwatch = Stopwatch.StartNew();
         var tripById = new Dictionary<string, TripDto>();
@@ -324,7 +324,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateShapesAsync()
     {
-        await using var repo = io.Create(nameof(UpdateShapesAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateShapesAsync));
         
         var stopwatch = Stopwatch.StartNew();
         var byId = new Dictionary<string, ShapePoint[]>();
@@ -364,7 +364,7 @@ public class GtfsStaticStore : IGtfsStaticStore
         }
 
         //We build the new frozen dictionary in a new instance to set the atomically with a Volatile.Write
-        var shapePkByTripPk = new Dictionary<long, ShapePoint[]>(_shapeIdByTripPk.Count);
+        var shapesByTripPk = new Dictionary<long, ShapePoint[]>(_shapeIdByTripPk.Count);
         // Only trips whose shape id exists among the loaded shapes get an entry. Other trips have
         // no key in ShapesByTripPk.
         foreach (var (tripPk, shapeId) in _shapeIdByTripPk)
@@ -376,12 +376,12 @@ public class GtfsStaticStore : IGtfsStaticStore
 
             if (byId.TryGetValue(shapeId, out var shapePoints))
             {
-                shapePkByTripPk[tripPk] = shapePoints;
+                shapesByTripPk[tripPk] = shapePoints;
             }
         }
         
         Volatile.Write(ref _shapePkById, shapePkById.ToFrozenDictionary());
-        Volatile.Write(ref _shapesByTripPk, shapePkByTripPk.ToFrozenDictionary());
+        Volatile.Write(ref _shapesByTripPk, shapesByTripPk.ToFrozenDictionary());
         stopwatch.Stop();
         
         _logger.LogDebug("Shapes built in {ElapsedMilliseconds} ms", stopwatch.ElapsedMilliseconds);
@@ -390,7 +390,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateTripEndpointsAsync()
     {
-        await using var repo = io.Create(nameof(UpdateTripEndpointsAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateTripEndpointsAsync));
         
         var stopwatch = Stopwatch.StartNew();
         Volatile.Write(ref _tripEndpointsByTripPk, (await repo.TripEndpoints.AsNoTracking().ToDictionaryAsync(x => x.TripPk)).ToFrozenDictionary());
@@ -402,7 +402,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateServicePksAsync()
     {
-        await using var repo = io.Create(nameof(UpdateServicePksAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateServicePksAsync));
         
         var stopwatch = Stopwatch.StartNew();
         var servicePkById = await repo.Calendars.AsNoTracking().ToDictionaryAsync(c => c.ServiceId, c => c.Id);
@@ -422,7 +422,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateCalendarPksAsync()
     {
-        await using var repo = io.Create(nameof(UpdateCalendarPksAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateCalendarPksAsync));
         
         var stopwatch = Stopwatch.StartNew();
         // Keyed by ServiceId. A duplicate ServiceId throws.
@@ -437,7 +437,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateCalendarsAsync()
     {
-        await using var repo = io.Create(nameof(UpdateCalendarsAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateCalendarsAsync));
         
         var stopwatch = Stopwatch.StartNew();
         var calendarsByServiceId = await repo.Calendars.AsNoTracking()
@@ -455,7 +455,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateTransfersAsync()
     {
-        await using var repo = io.Create(nameof(UpdateTransfersAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateTransfersAsync));
         
         var stopwatch = Stopwatch.StartNew();
         var transfersByFromStopId = await repo.Transfers.AsNoTracking()
@@ -470,7 +470,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task UpdateNdovStopMappingAsync()
     {
-        await using var repo = io.Create(nameof(UpdateNdovStopMappingAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(UpdateNdovStopMappingAsync));
 
         var stopwatch = Stopwatch.StartNew();
         var byCode = await repo.LoadNdovStopLookupAsync();
@@ -563,7 +563,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task BuildStopInfoAsync(IDictionary<string, string> rules)
     {
-        await using var repo = io.Create(nameof(BuildStopInfoAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(BuildStopInfoAsync));
         
         var stopwatch = Stopwatch.StartNew();
         // Sorted by TripId and then StopSequence, so each trip's stop times arrive together and in
@@ -576,18 +576,18 @@ public class GtfsStaticStore : IGtfsStaticStore
             });
         long? currentlyProcessing = null;
         List<StopInfo>? currentStopInfoList = null;
-        var tempStopInfo = new Dictionary<long, StopInfo[]>(_tripsById.Count);
-        await foreach (var item in stopTimes.AsAsyncEnumerable())
+        var stopInfoByTripPk = new Dictionary<long, StopInfo[]>(_tripsById.Count);
+        await foreach (var stopTime in stopTimes.AsAsyncEnumerable())
         {
             // The indexer throws if a stop time names a trip that is not in _tripsById.
-            var currentTripPk = _tripsById[item.TripId].TripPk;
+            var currentTripPk = _tripsById[stopTime.TripId].TripPk;
             // A change of trip key closes the previous trip's list. This assumes each TripId maps
             // to one TripPk.
             if (currentlyProcessing != currentTripPk)
             {
                 if (currentStopInfoList != null)
                 {
-                    tempStopInfo[currentlyProcessing!.Value] = currentStopInfoList.ToArray();
+                    stopInfoByTripPk[currentlyProcessing!.Value] = currentStopInfoList.ToArray();
                 }
                 
                 currentlyProcessing = currentTripPk;
@@ -596,20 +596,20 @@ public class GtfsStaticStore : IGtfsStaticStore
 
             var stopInfo = new StopInfo
             {
-                StopSequence = item.StopSequence,
-                StopPk = item.StopPk,
-                ShapeDistTravelled = item.ShapeDistTravelled,
-                ArrivalSeconds = item.ArrivalSeconds,
-                DepartureSeconds = item.DepartureSeconds
+                StopSequence = stopTime.StopSequence,
+                StopPk = stopTime.StopPk,
+                ShapeDistTravelled = stopTime.ShapeDistTravelled,
+                ArrivalSeconds = stopTime.ArrivalSeconds,
+                DepartureSeconds = stopTime.DepartureSeconds
             };
             currentStopInfoList!.Add(stopInfo);
         }
         // Flushes the last trip, which the loop never closes itself.
         if (currentStopInfoList != null)
         {
-            tempStopInfo[currentlyProcessing!.Value] = currentStopInfoList.ToArray();
+            stopInfoByTripPk[currentlyProcessing!.Value] = currentStopInfoList.ToArray();
         }
-        Volatile.Write(ref _stopInfoByTripPk, tempStopInfo.ToFrozenDictionary());
+        Volatile.Write(ref _stopInfoByTripPk, stopInfoByTripPk.ToFrozenDictionary());
         stopwatch.Stop();
         
         _logger.LogDebug("Stop info built in {ElapsedMilliseconds} ms", stopwatch.ElapsedMilliseconds);
@@ -681,7 +681,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     public async Task<IList<string>> GetActiveRouteIdsForLineAsync(string linePlanningNumber)
     {
-        await using var repo = io.Create(nameof(GetActiveRouteIdsForLineAsync));
+        await using var repo = _dataReadContextFactory.Create(nameof(GetActiveRouteIdsForLineAsync));
         return await repo.GetActiveRouteIdsForLineAsync(linePlanningNumber);
     }
 
@@ -782,7 +782,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 		};
 	}
 
-    private StopDto? ConstructParentStop(StopDto stop, Dictionary<string, StopDto> stopsById)
+    private StopDto? FindParentStop(StopDto stop, Dictionary<string, StopDto> stopsById)
     {
         StopDto? parentStop = null;
 		// Blank parent ids give no parent.

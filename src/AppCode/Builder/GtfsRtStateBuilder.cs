@@ -33,14 +33,14 @@ public class GtfsRtStateBuilder
             var stateData = new List<GtfsRtStateData>();
 
             // Only the first returned position is used.
-            var vehiclePositionEx = _repo.LoadVehiclePositions(null, vehicleLabel, null).FirstOrDefault();
+            var vehiclePosition = _repo.LoadVehiclePositions(null, vehicleLabel, null).FirstOrDefault();
 
-            if (vehiclePositionEx != null)
+            if (vehiclePosition != null)
             {
-                stateData.Add(BuildGtfsRtStateData(MTGtfsRtStateDataType.VehiclePosition, true, vehiclePositionEx.Timestamp));
+                stateData.Add(BuildGtfsRtStateData(MTGtfsRtStateDataType.VehiclePosition, true, vehiclePosition.Timestamp));
                 // Trip update counts as OK only when the position carries a trip id; it reuses the
                 // position's timestamp.
-                stateData.Add(BuildGtfsRtStateData(MTGtfsRtStateDataType.TripUpdate, !string.IsNullOrEmpty(vehiclePositionEx.TripId), vehiclePositionEx.Timestamp));
+                stateData.Add(BuildGtfsRtStateData(MTGtfsRtStateDataType.TripUpdate, !string.IsNullOrEmpty(vehiclePosition.TripId), vehiclePosition.Timestamp));
             }
             else
             {

@@ -54,9 +54,9 @@ public class StopMonitoringBuilder
 
         // The loop above runs before this check, but on an empty list both lists stay empty and
         // are discarded.
-        var generalDto = _dtos.FirstOrDefault();
+        var firstDto = _dtos.FirstOrDefault();
 
-        if (generalDto is null)
+        if (firstDto is null)
         {
             return null;
         }
@@ -68,9 +68,9 @@ public class StopMonitoringBuilder
                 {
                     ServiceDelivery = new ServiceDeliveryStop
                     {
-                        ResponseTimestamp = generalDto.RecordedAt,
-                        ProducerRef = generalDto.AgencyId,
-                        StopMonitoringDelivery = BuildStopMonitoringDelivery(generalDto, monitoredStopVisits,
+                        ResponseTimestamp = firstDto.RecordedAt,
+                        ProducerRef = firstDto.AgencyId,
+                        StopMonitoringDelivery = BuildStopMonitoringDelivery(firstDto, monitoredStopVisits,
                             monitoredStopVisitCancellations)
                     }
                 }
