@@ -131,9 +131,8 @@ public class GTFSDataReadContext : GTFSDataContext
         sqlStatement.Append("     gtfs.trip_info ");
         sqlStatement.Append("  WHERE trip_id = ANY(@trip_ids) ");
 
-        var sqlStatementString = sqlStatement.ToString();
         using var command = dbConnection.CreateCommand();
-        command.CommandText = sqlStatementString;
+        command.CommandText = sqlStatement.ToString();
         // The list is bound as one array parameter, so a single round trip covers any number of
         // trip ids.
         command.Parameters.Add(new NpgsqlParameter("trip_ids", tripIds.ToArray()));

@@ -325,8 +325,8 @@ public class GtfsDataWriteContext(
         await using var command =
             new NpgsqlCommand(sql, connection);
 
-        command.Parameters.AddWithValue("incrementality", (object)entity.Incrementality!);
-        command.Parameters.AddWithValue("timestamp", (object)entity.Timestamp!);
+        command.Parameters.AddWithValue("incrementality", entity.Incrementality!);
+        command.Parameters.AddWithValue("timestamp", entity.Timestamp);
 
         object? id;
         try

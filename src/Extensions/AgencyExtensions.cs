@@ -10,7 +10,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
     {   
         internal static AgencyDto ToAgencyDto(this Agency source)
         {
-            var dto = new AgencyDto
+            return new AgencyDto
             {
                 Id = source.Id,
                 Name = source.Name,
@@ -21,8 +21,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 FareURL = source.FareURL,
                 Email = source.Email
             };
-            
-            return dto;
         }
     }
 }

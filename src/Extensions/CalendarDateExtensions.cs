@@ -12,15 +12,13 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
         internal static CalendarDateDto ToCalendarDateDto(this CalendarDate source, long? calendarPk)
         {
             // The exception type enum is stored by its name as text.
-            var dto = new CalendarDateDto
+            return new CalendarDateDto
             {
                 ServiceId = source.ServiceId,
                 Date = source.Date,
                 ExceptionType = source.ExceptionType.ToString(),
                 CalendarPk = calendarPk
             };
-            
-            return dto;
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
     {       
         internal static CalendarDto ToCalendarDto(this Calendar source)
         {
-            var dto = new CalendarDto
+            return new CalendarDto
             {
                 ServiceId = source.ServiceId,
                 Monday = source.Monday,
@@ -24,8 +24,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 StartDate = source.StartDate,
                 EndDate = source.EndDate
             };
-            
-            return dto;
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
     {        
         public static FeedInfoDto ToFeedInfoDto(this FeedInfo source)
         {
-            var dto = new FeedInfoDto
+            return new FeedInfoDto
             {
                 PublisherName = source.PublisherName.OrEmpty(),
                 PublisherUrl = source.PublisherUrl,
@@ -20,10 +20,8 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 StartDate = source.StartDate?.ToNullableDateOnlyWithFormat("yyyyMMdd"),
                 EndDate = source.EndDate?.ToNullableDateOnlyWithFormat("yyyyMMdd"),
                 Version = source.Version,
-                Tag = ((GTFSEntity)source).Tag as string
+                Tag = source.Tag as string
             };
-            
-            return dto;
         }
     }
 }

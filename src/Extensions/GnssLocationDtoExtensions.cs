@@ -18,8 +18,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
             dto.Longitude = reader.GetDouble("position_longitude");
 
             // Get the speed from the reader; a standing vehicle keeps its speed of 0
-            var speed = reader.GetDouble("position_speed");
-            dto.Speed = speed;
+            dto.Speed = reader.GetDouble("position_speed");
         }
     }
 }

@@ -8,7 +8,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
         {
             // Pairs the vehicle position and trip update header fields, suffixed Vp and Tu, with
             // the raw payloads.
-            var dto = new RealTimeFeedDto
+            return new RealTimeFeedDto
             {
                 // GtfsRealtimeVersion
                 GtfsRealtimeVersionVp = thisItem.GtfsRealtimeVersionVehiclePositions,
@@ -27,8 +27,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
 
                 Code = "ready"
             };
-            
-            return dto;
         }
 
     }

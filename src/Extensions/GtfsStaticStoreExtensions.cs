@@ -24,8 +24,6 @@ public static class GtfsStaticStoreExtensions
             stopDistance = DistanceHelper.GetShapePointDistance(shapePoint, shapes);
         }
 
-        var distance = stopDistance.Value - vehicleDistance;
-
-        return distance;
+        return stopDistance.Value - vehicleDistance;
     }
 }

@@ -10,7 +10,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
     {        
         internal static AlertDto ToAlertDto(this MTAlert source)
         {
-            var dto = new AlertDto
+            return new AlertDto
             {
                 Id = source.Id,
                 Start = source.ActivePeriods.Start,
@@ -24,8 +24,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 Active = source.Active,
                 Version = source.Version
             };
-            
-            return dto;
         }
         
         /// <summary>

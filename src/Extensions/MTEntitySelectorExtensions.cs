@@ -8,7 +8,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
     {
         internal static EntitySelectorDto ToEntitySelectorDto(this MTEntitySelector source, long alertPk, long? agencyPk, long? routePk, long? stopPk, long? tripPk)
         {
-            var dto = new EntitySelectorDto
+            return new EntitySelectorDto
             {
                 AlertId = source.AlertId,
                 AlertPk = alertPk,
@@ -27,8 +27,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 TripStartDate = source.TripStartDate,
                 ScheduleRelationship = source.TripScheduleRelationship
             };
-            
-            return dto;
         }
 
         /// <summary>

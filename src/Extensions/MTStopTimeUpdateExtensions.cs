@@ -11,7 +11,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
         /// </summary>
         internal static StopTimeUpdateDto ToStopTimeUpdateDto(this MTStopTimeUpdate source, long realtimeFeedId, long tripUpdatePk, long? stopPk)
         {
-            var dto = new StopTimeUpdateDto
+            return new StopTimeUpdateDto
             {
                 StopSequence = source.StopSequence,
                 StopId = source.StopId,
@@ -28,8 +28,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 TripUpdatePk = tripUpdatePk,
                 RealtimeFeedId = realtimeFeedId
             };
-            
-            return dto;
         }
     }
 }

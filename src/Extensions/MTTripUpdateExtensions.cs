@@ -9,7 +9,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
         {
             // A missing vehicle id or direction id is stored as 0, so it cannot be told apart from
             // a real 0. The schedule relationship is stored by its enum name.
-            var dto = new TripUpdateDto
+            return new TripUpdateDto
             {
                 Id = source.Id,
                 VehicleId = source.VehicleId.GetValueOrDefault(),
@@ -28,8 +28,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 Version = source.Version,
                 RealtimeFeedId = realtimeFeedId
             };
-            
-            return dto;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
         {
             // LocationType is nullable here, so a missing value stays null in the DTO instead of
             // being turned into text.
-            StopDto stopDto = new StopDto
+            return new StopDto
             {
                 Id = source.Id,
                 Code = source.Code,
@@ -33,8 +33,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Extensions
                 LevelId = source.LevelId,
                 PlatformCode = source.PlatformCode
             };
-
-            return stopDto;
         }
     }
 }

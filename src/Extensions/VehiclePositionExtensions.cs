@@ -32,7 +32,7 @@ public static class VehiclePositionExtensions
     /// </summary>
     public static TrainPosition ToTrain(this VehiclePosition thisItem)
     {
-        var result = new TrainPosition()
+        return new TrainPosition()
         {
             AgencyId = thisItem.AgencyId,
             RouteId = thisItem.RouteId,
@@ -48,7 +48,5 @@ public static class VehiclePositionExtensions
                 Latitude = thisItem.Location.Latitude
             }
         };
-
-        return result;
     }
 }

@@ -202,7 +202,9 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
             var stopPlatformName = record.GetNullableString(_ordStopPlatformName);
             var ttsStopName = record.GetNullableString(_ordTtsStopName);
             
-            var dto = new StopMonitoringDto
+            // The aimed, origin and destination dates and RecordedAt are read with GetDateTime, so a
+            // null in any of those columns fails the whole row.
+            return new StopMonitoringDto
             {
                 StopId = record.GetString(_ordStopId),
                 StopSequence = record.GetInteger(_ordStopSequence),
@@ -227,18 +229,18 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
                 TripHeadsign = ModifyName(record.GetString(_ordTripHeadsign)),
                 TripDirectionId = record.GetInteger(_ordTripDirectionId),
                 
-                AimedArrivalDate = (DateTimeOffset)record.GetDateTime(_ordAimedArrivalDate),
-                AimedDepartureDate = (DateTimeOffset)record.GetDateTime(_ordAimedDepartureDate),
+                AimedArrivalDate = record.GetDateTime(_ordAimedArrivalDate),
+                AimedDepartureDate = record.GetDateTime(_ordAimedDepartureDate),
                 ExpectedArrivalDate = record.GetNullableDateTime(_ordExpectedArrivalDate),
                 ExpectedDepartureDate = record.GetNullableDateTime(_ordExpectedDepartureDate),
                 
                 OriginStopId = record.GetString(_ordOriginStopId),
                 OriginStopName = ModifyName(record.GetString(_ordOriginStopName)),
-                OriginDepartureDate = (DateTimeOffset)record.GetDateTime(_ordOriginDepartureDate),
+                OriginDepartureDate = record.GetDateTime(_ordOriginDepartureDate),
                 
                 DestinationStopId = record.GetString(_ordDestinationStopId),
                 DestinationStopName = ModifyName(record.GetString(_ordDestinationStopName)),
-                DestinationArrivalDate = (DateTimeOffset)record.GetDateTime(_ordDestinationArrivalDate),
+                DestinationArrivalDate = record.GetDateTime(_ordDestinationArrivalDate),
                 
                 PositionLongitude = record.GetDouble(_ordPositionLongitude),
                 PositionLatitude = record.GetDouble(_ordPositionLatitude),
@@ -261,7 +263,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
                 ShapeDistTravelled = record.GetNullableDouble(_ordShapeDistTravelled),
                 BikesAllowed = record.GetNullableString(_ordBikesAllowed),
                 WheelchairBoarding = record.GetString(_ordWheelchairBoarding),
-                RecordedAt = (DateTimeOffset)record.GetDateTime(_ordRecordedAt),
+                RecordedAt = record.GetDateTime(_ordRecordedAt),
                 Version = record.GetString(_ordVersion),
                 
                 // Extended properties computed above
@@ -270,10 +272,6 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Mappers
                 TripKey = record.GetLong(_ordTripKey),
                 StopKey = record.GetLong(_ordStopKey)
             };
-            
-            // The aimed, origin and destination dates and RecordedAt are read with GetDateTime and
-            // cast, so a null in any of those columns fails the whole row.
-            return dto;
         }
         
         /// <summary>

@@ -64,8 +64,7 @@ public class GTFSDataStateServices : GTFSDataReadServicesBase, IGTFSDataStateSer
         try
         {
             var builder = new GtfsRtStateBuilder(ctx, vehicleIds);
-            var res = builder.Build();
-            return res;
+            return builder.Build();
         }
         finally
         {

@@ -53,11 +53,10 @@ public class GtfsDataCleanupServices : GTFSDataWriteServiceBase, IGTFSDataCleanu
 
         _logger.LogDebug("Cleanup realtime data with limit [{limit}] latest data.", _servicesSettings.RealtimeFeedLimit);
 
-        var result = new DatabaseScriptFile
+        return new DatabaseScriptFile
         {
             Content = $"Call gtfs.cleanup_realtime_all({_servicesSettings.RealtimeFeedLimit})",
             ContentType = DatabaseObjectType.Procedure
         };
-        return result;
     }
 }

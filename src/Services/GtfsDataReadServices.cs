@@ -81,8 +81,7 @@ public class GtfsDataReadServices :
     public async Task<IList<VehiclePosition>> LoadVehiclePositionsAsync(string agencyId, string tripId, string vehicleLabel)
     {
         await using var repo = DataReadContextFactory.Create("LoadVehiclePositionsAsync");
-        var res = await repo.LoadVehiclePositionsAsync(agencyId, vehicleLabel, tripId);
-        return res;
+        return await repo.LoadVehiclePositionsAsync(agencyId, vehicleLabel, tripId);
     }
     #endregion
 
@@ -168,14 +167,12 @@ public class GtfsDataReadServices :
     public async Task<IList<ShapePoint>> LoadNewShapesAsync(string tripId)
     {
         await using var repo = DataReadContextFactory.Create("LoadNewShapesAsync");
-        var result =
-            await repo.NewShapes
-                .AsNoTracking()
-                .Where(x => x.TripId == tripId)
-                .OrderBy(x => x.Sequence)
-                .Select(x => new ShapePoint(x.Latitude, x.Longitude, null))
-                .ToListAsync();
-        return result;
+        return await repo.NewShapes
+            .AsNoTracking()
+            .Where(x => x.TripId == tripId)
+            .OrderBy(x => x.Sequence)
+            .Select(x => new ShapePoint(x.Latitude, x.Longitude, null))
+            .ToListAsync();
     }
     #endregion
 
@@ -201,8 +198,7 @@ public class GtfsDataReadServices :
     public async Task<IList<ConnectionRoute>> LoadConnectionRoutesAsync(string routeId, string stopId, TimeSpan arrivalTime)
     {
         await using var repo = DataReadContextFactory.Create("LoadConnectionRoutesAsync");
-        var result = await repo.LoadConnectionRoutesAsync(routeId, stopId, arrivalTime);
-        return result;
+        return await repo.LoadConnectionRoutesAsync(routeId, stopId, arrivalTime);
     }
 
     /// <inheritdoc/>
@@ -315,8 +311,7 @@ public class GtfsDataReadServices :
     public async Task<IList<Stop>> LoadStopsAsync(IDictionary<string, string> rules)
     {
         await using var repo = DataReadContextFactory.Create("LoadStopsAsync");
-        var result = await repo.Stops.Select(x => x.ToStop(rules, _operatorSettings.ModifyStopName)).ToListAsync();
-        return result;
+        return await repo.Stops.Select(x => x.ToStop(rules, _operatorSettings.ModifyStopName)).ToListAsync();
     }
 
     public async Task<PagedResult<Stop>> LoadStopsAsync(IDictionary<string, string> rules, DynamicFilterParams filterParams)
@@ -364,20 +359,18 @@ public class GtfsDataReadServices :
     public async Task<IList<ServiceAlert>> LoadServiceAlertsAsync(string routeId, string tripId, string stopId, string agencyId, string routeType, string cause, string effect)
     {
         await using var repo = DataReadContextFactory.Create("LoadServiceAlertsAsync");
-        var result = await repo.LoadServiceAlertsAsync(routeId, stopId, tripId, agencyId, routeType, cause, effect);
-        return result;
+        return await repo.LoadServiceAlertsAsync(routeId, stopId, tripId, agencyId, routeType, cause, effect);
     }
     #endregion
 
     /// <inheritdoc/>
     public async Task<IList<ShapeJourneyStopShape>> LoadShapeInfoAsync(long tripKey)
     {
-        var result = await _shapeInfoCache.GetAsync(tripKey, async () =>
+        return await _shapeInfoCache.GetAsync(tripKey, async () =>
         {
             await using var repo = DataReadContextFactory.Create("LoadShapeInfoAsync");
             return await repo.LoadShapeInfoAsync(tripKey);
         });
-        return result;
     }
 
     /// <inheritdoc/>
@@ -426,8 +419,7 @@ public class GtfsDataReadServices :
         using var repo = DataReadContextFactory.Create("LoadRoutes");
         // The whole table is loaded first, because OrderByNumberFirst runs in memory and not in
         // the query.
-        var result = repo.Routes.ToList().OrderByNumberFirst(x => x.Id).Select(x => x.ToRoute()).ToList();
-        return result;
+        return repo.Routes.ToList().OrderByNumberFirst(x => x.Id).Select(x => x.ToRoute()).ToList();
     }
 
     /// <inheritdoc/>
@@ -435,8 +427,7 @@ public class GtfsDataReadServices :
     {
         await using var repo = DataReadContextFactory.Create("LoadRoutesAsync");
         var routeDtos = await repo.Routes.Where(x => string.IsNullOrEmpty(agencyId) || x.AgencyId == agencyId).ToListAsync();
-        var result = routeDtos.OrderByNumberFirst(x => x.Id).Select(x => x.ToRoute()).ToList();
-        return result;
+        return routeDtos.OrderByNumberFirst(x => x.Id).Select(x => x.ToRoute()).ToList();
     }
 
     #region RouteDestinations
@@ -587,9 +578,7 @@ public class GtfsDataReadServices :
                 rules);
         }
 
-        var result = BuildStopMonitoring(stopMonitoringList);
-
-        return result;
+        return BuildStopMonitoring(stopMonitoringList);
     }
     private static StopMonitoring BuildStopMonitoring(IList<StopMonitoringDto> stopMonitoringList)
     {
@@ -638,7 +627,7 @@ public class GtfsDataReadServices :
                 async () =>
                 {
                     await using var repo = DataReadContextFactory.Create("CheckStopsMonitoringConnectionAsync");
-                    var stopTimes = await repo.StopTimes
+                    return await repo.StopTimes
                         .AsNoTracking()
                         .Where(x => x.TripPk == sampleStop.TripKey)
                         .OrderBy(x => x.StopSequence)
@@ -653,8 +642,6 @@ public class GtfsDataReadServices :
                             (TimeOnly?)x.ArrivalTime,
                             (TimeOnly?)x.DepartureTime))
                         .ToListAsync();
-
-                    return stopTimes;
                 });
 
             var currentStopIndex = stopTimes.FindIndex(s => s.StopId == sampleStop.StopId);
@@ -724,7 +711,7 @@ public class GtfsDataReadServices :
                         .Add(scheduledTime.ToTimeSpan()), dayBase.Offset);
 
                     // If result falls before dayBase, shift it forward by 1 day
-                    var diff = aimedDateTime - (DateTimeOffset)dayBase;
+                    var diff = aimedDateTime - dayBase;
                     // Only ArrivalTime is attached to the date of the sample stop's expected
                     // arrival, so a trip crossing midnight can land a day off. For example, with
                     // dayBase at 23:50 and a scheduled time of 00:10, the first result is 23:40
@@ -890,7 +877,7 @@ public class GtfsDataReadServices :
                 async () =>
                 {
                     await using var repo = DataReadContextFactory.Create("AddMissingStopsAsync");
-                    var stopTimes = await repo.StopTimes
+                    return await repo.StopTimes
                         .AsNoTracking()
                         .Where(x => x.TripPk == tripPk)
                         .OrderBy(x => x.StopSequence)
@@ -905,8 +892,6 @@ public class GtfsDataReadServices :
                             (TimeOnly?)x.ArrivalTime,
                             (TimeOnly?)x.DepartureTime))
                         .ToListAsync();
-
-                    return stopTimes;
                 });
 
             var indexOfFirstRealtimeStop = -1;

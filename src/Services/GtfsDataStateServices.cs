@@ -90,14 +90,12 @@ public class GtfsDataStateServices : GTFSDataReadServicesBase, IGtfsDataStateSer
         bool? isActive,
         DateTime? lastUpdate)
     {
-        GtfsRtStateData gtfsRtStateData = new GtfsRtStateData
+        return new GtfsRtStateData
         {
             Data = type.ToString().ToSnakeCase(),
             Status = isActive.HasValue && isActive.Value ? "OK" : "NOK",
             LastUpdate = lastUpdate,
         };
-
-        return gtfsRtStateData;
     }
 
     #endregion

@@ -341,8 +341,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
 
                 int stopSequence = csv.GetInteger(stopSequenceCol);
 
-                string? shapeDistTraveledAsString = csv.GetNullableString(shapeDistTravelledCol);
-                long? shapeDistTraveled = shapeDistTraveledAsString.ToNullableLong();
+                long? shapeDistTraveled = csv.GetNullableString(shapeDistTravelledCol).ToNullableLong();
 
                 int? pickupType = csv.GetNullableString(pickupTypeCol).ToNullableInteger();
                 int? dropoffType = csv.GetNullableString(dropOffTypeCol).ToNullableInteger();

@@ -754,7 +754,7 @@ public class GtfsStaticStore : IGtfsStaticStore
 	{
 		return s =>
 		{
-			var stop = new StopDto
+			return new StopDto
 			{
 				CreateDate = s.CreateDate,
 				LastUpdate = s.LastUpdate,
@@ -778,7 +778,6 @@ public class GtfsStaticStore : IGtfsStaticStore
 				NormalizedTtsName = s.TtsName?.Normalize(rules, _operatorSettings.ModifyStopName),
 				NormalizedParentStation = s.ParentStation?.Normalize(rules, _operatorSettings.ModifyStopName),
 			};
-			return stop;
 		};
 	}
 

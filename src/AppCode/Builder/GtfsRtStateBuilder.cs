@@ -68,13 +68,11 @@ public class GtfsRtStateBuilder
     /// </summary>
     private static GtfsRtStateData BuildGtfsRtStateData(MTGtfsRtStateDataType type, bool? isActive, DateTime? lastUpdate)
     {
-        GtfsRtStateData stateData = new GtfsRtStateData()
+        return new GtfsRtStateData()
         {
             Data = type.ToString().ToSnakeCase(),
             Status = isActive.HasValue && isActive.Value ? "OK" : "NOK",
             LastUpdate = lastUpdate
         };
-
-        return stateData;
     }
 }

@@ -61,21 +61,19 @@ public class StopMonitoringBuilder
             return null;
         }
 
-        var stopDelivery =
-            new StopMonitoring
+        return new StopMonitoring
+        {
+            Gtfs = new GtfsStop
             {
-                Gtfs = new GtfsStop
+                ServiceDelivery = new ServiceDeliveryStop
                 {
-                    ServiceDelivery = new ServiceDeliveryStop
-                    {
-                        ResponseTimestamp = firstDto.RecordedAt,
-                        ProducerRef = firstDto.AgencyId,
-                        StopMonitoringDelivery = BuildStopMonitoringDelivery(firstDto, monitoredStopVisits,
-                            monitoredStopVisitCancellations)
-                    }
+                    ResponseTimestamp = firstDto.RecordedAt,
+                    ProducerRef = firstDto.AgencyId,
+                    StopMonitoringDelivery = BuildStopMonitoringDelivery(firstDto, monitoredStopVisits,
+                        monitoredStopVisitCancellations)
                 }
-            };
-        return stopDelivery;
+            }
+        };
     }
 
     private StopMonitoringDelivery BuildStopMonitoringDelivery(StopMonitoringDto dto,
@@ -99,7 +97,7 @@ public class StopMonitoringBuilder
 
     private MonitoredCallStop BuildMonitoredCallStop(StopMonitoringDto dto)
     {
-        var monitoredCall = new MonitoredCallStop
+        return new MonitoredCallStop
         {
             StopScheduleRelationship = dto.StopScheduleRelationship,
             StopPointRef = dto.StopId,
@@ -112,13 +110,12 @@ public class StopMonitoringBuilder
             DepartureDelay = dto.DepartureDelay,
             VehicleAtStop = dto.CurrentStatus.IsVehicleStatusEqualsTo(MTVehicleStopStatus.STOPPED_AT)
         };
-        return monitoredCall;
     }
 
     private MonitoredVehicleJourneyStop BuildMonitoredVehicleJourneyStop(StopMonitoringDto dto,
         DirectionType directionRef)
     {
-        var monitoredVehicleJourney = new MonitoredVehicleJourneyStop
+        return new MonitoredVehicleJourneyStop
         {
             RouteRef = dto.RouteId,
             DirectionRef = directionRef,
@@ -136,24 +133,22 @@ public class StopMonitoringBuilder
             FramedVehicleJourneyRef = BuildFramedVehicleJourneyRef(dto),
             VehicleLocation = new VehicleLocation(dto.PositionLongitude, dto.PositionLatitude)
         };
-        return monitoredVehicleJourney;
     }
 
     private MonitoredStopVisit BuildMonitoredStopVisit(StopMonitoringDto dto, DirectionType directionRef)
     {
-        var monitoredStopVisit = new MonitoredStopVisit
+        return new MonitoredStopVisit
         {
             MonitoringRef = dto.StopId,
             RecordedAtTime = dto.RecordedAt,
             MonitoredVehicleJourney = BuildMonitoredVehicleJourneyStop(dto, directionRef)
         };
-        return monitoredStopVisit;
     }
 
     private MonitoredStopVisitCancellation BuildMonitoredStopVisitCancellation(StopMonitoringDto dto,
         DirectionType directionRef)
     {
-        var monitoredStopVisit = new MonitoredStopVisitCancellation
+        return new MonitoredStopVisitCancellation
         {
             MonitoringRef = dto.StopId,
             RouteRef = dto.RouteId,
@@ -161,16 +156,14 @@ public class StopMonitoringBuilder
             RecordedAtTime = dto.RecordedAt,
             FramedVehicleJourneyRef = BuildFramedVehicleJourneyRef(dto)
         };
-        return monitoredStopVisit;
     }
 
     private static FramedVehicleJourneyRef BuildFramedVehicleJourneyRef(StopMonitoringDto dto)
     {
-        var framedVehicleJourneyRef = new FramedVehicleJourneyRef
+        return new FramedVehicleJourneyRef
         {
             DatedVehicleJourneyRef = dto.TripId,
             DataFrameRef = dto.RecordedAt.DateTime.ToShortDateString()
         };
-        return framedVehicleJourneyRef;
     }
 }

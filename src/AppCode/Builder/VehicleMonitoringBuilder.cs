@@ -50,16 +50,14 @@ public class VehicleMonitoringBuilder
 
             var serviceDelivery = BuildServiceDeliveryVehicle(firstDto);
 
-            var stopDelivery =
-                new VehicleMonitoring
+            return new VehicleMonitoring
+            {
+                Gtfs = new GtfsVehicle
                 {
-                    Gtfs = new GtfsVehicle
-                    {
-                        Version = firstDto.Version,
-                        ServiceDelivery = serviceDelivery
-                    }
-                };
-            return stopDelivery;
+                    Version = firstDto.Version,
+                    ServiceDelivery = serviceDelivery
+                }
+            };
         }
 
         return null;
@@ -76,13 +74,12 @@ public class VehicleMonitoringBuilder
         var delivery = new VehicleMonitoringDelivery(vehicleActivities);
         var vehicleMonitoringDeliveryList = new List<VehicleMonitoringDelivery> { delivery };
 
-        var serviceDelivery = new ServiceDeliveryVehicle
+        return new ServiceDeliveryVehicle
         {
             ResponseTimestamp = dto.RecordedAt,
             ProducerRef = dto.AgencyId,
             VehicleMonitoringDelivery = vehicleMonitoringDeliveryList
         };
-        return serviceDelivery;
     }
 
     private List<VehicleActivity> BuildVehicleActivities()
@@ -101,8 +98,7 @@ public class VehicleMonitoringBuilder
             {
                 // Must run before SetGlobalData, since the activity reads the previous run's
                 // onward calls, monitored call and location from the fields.
-                var vehicleActivity = BuildVehicleActivity(_currentDto ?? dto);
-                vehicleActivityList.Add(vehicleActivity);
+                vehicleActivityList.Add(BuildVehicleActivity(_currentDto ?? dto));
 
                 SetGlobalData(dto);
             }
@@ -117,17 +113,16 @@ public class VehicleMonitoringBuilder
 
     private VehicleActivity BuildVehicleActivity(StopMonitoringDto dto)
     {
-        var vehicleActivity = new VehicleActivity
+        return new VehicleActivity
         {
             RecordedAtTime = dto.RecordedAt,
             MonitoredVehicleJourney = BuildMonitoredVehicleJourneyVehicle(dto),
         };
-        return vehicleActivity;
     }
 
     private MonitoredVehicleJourneyVehicle BuildMonitoredVehicleJourneyVehicle(StopMonitoringDto dto)
     {
-        var monitoredVehicleJourney = new MonitoredVehicleJourneyVehicle
+        return new MonitoredVehicleJourneyVehicle
         {
             RouteRef = dto.RouteId,
             RouteName = dto.RouteShortName,
@@ -150,7 +145,6 @@ public class VehicleMonitoringBuilder
             MonitoredCall = _monitoredCall,
             VehicleLocation = _vehicleLocation
         };
-        return monitoredVehicleJourney;
     }
 
     private static MonitoredCallVehicle BuildMonitoredCallVehicle(StopMonitoringDto dto)
@@ -163,7 +157,7 @@ public class VehicleMonitoringBuilder
             vehicleLocation.Latitude = dto.PositionLatitude;
         }
 
-        var monitoredCall = new MonitoredCallVehicle
+        return new MonitoredCallVehicle
         {
             StopPointRef = dto.StopId,
             StopPointName = dto.StopName,
@@ -182,12 +176,11 @@ public class VehicleMonitoringBuilder
             ExpectedDepartureTime = dto.ExpectedDepartureDate,
             VehicleLocationAtStop = vehicleLocation
         };
-        return monitoredCall;
     }
 
     private static OnwardCall BuildOnwardCall(StopMonitoringDto dto)
     {
-        var onwardCall = new OnwardCall
+        return new OnwardCall
         {
             StopPointRef = dto.StopId,
             StopPointName = dto.StopName,
@@ -204,7 +197,6 @@ public class VehicleMonitoringBuilder
             ExpectedArrivalTime = dto.ExpectedArrivalDate,
             ExpectedDepartureTime = dto.ExpectedDepartureDate
         };
-        return onwardCall;
     }
 
     private void SetGlobalData(StopMonitoringDto dto)
