@@ -46,7 +46,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
 
                 return Response<bool>.Success(true, Constants.NORM_SUCCESSFUL_DB_INSERT_UPDATE_RESULT, nameof(SaveRealTimeDataAsync));
             }
-            catch (PostgresException ex) when (ex.SqlState == "40P01")
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
             {
                 _logger.LogWarning("Deadlock on SaveRealTimeDataAsync.");
                 return Response<bool>.Error("Deadlock on SaveRealTimeDataAsync.", nameof(SaveRealTimeDataAsync));
@@ -70,7 +70,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services
 
                 return Response<bool>.Success(true, Constants.NORM_SUCCESSFUL_DB_INSERT_UPDATE_RESULT, nameof(SaveAlertDataAsync));
             }
-            catch (PostgresException ex) when (ex.SqlState == "40P01")
+            catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
             {
                 _logger.LogWarning("Deadlock on SaveAlertDataAsync.");
                 return Response<bool>.Error("Deadlock on SaveAlertDataAsync.", nameof(SaveAlertDataAsync));

@@ -59,7 +59,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
             // the last argument so responses can be told apart.
             return Response<bool>.Success(true, "", nameof(SaveAgenciesAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveAgenciesAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveAgenciesAsync)}.", nameof(SaveAgenciesAsync));
@@ -90,7 +90,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveCalendarsAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveCalendarsAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveCalendarsAsync)}.", nameof(SaveCalendarsAsync));
@@ -121,7 +121,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveCalendarDatesAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveCalendarDatesAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveCalendarDatesAsync)}.", nameof(SaveCalendarDatesAsync));
@@ -164,7 +164,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveFeedInfoAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveFeedInfoAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveFeedInfoAsync)}.", nameof(SaveFeedInfoAsync));
@@ -203,7 +203,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveRoutesAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveRoutesAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveRoutesAsync)}.", nameof(SaveRoutesAsync));
@@ -234,7 +234,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveShapesAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveShapesAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveShapesAsync)}.", nameof(SaveShapesAsync));
@@ -265,7 +265,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveStopsAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveStopsAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveStopsAsync)}.", nameof(SaveStopsAsync));
@@ -296,7 +296,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveStopTimesAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveStopTimesAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveStopTimesAsync)}.", nameof(SaveStopTimesAsync));
@@ -327,7 +327,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveTransfersAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveTransfersAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveTransfersAsync)}.", nameof(SaveTransfersAsync));
@@ -358,7 +358,7 @@ public class GtfsStaticDataWriteServices : GTFSDataWriteServiceBase, IGtfsStatic
 
             return Response<bool>.Success(true, "", nameof(SaveTripsAsync));
         }
-        catch (PostgresException ex) when (ex.SqlState == "40P01")
+        catch (PostgresException ex) when (ex.SqlState == PostgresErrorCodes.DeadlockDetected)
         {
             _logger.LogWarning("Deadlock on SaveTripsAsync.");
             return Response<bool>.Error($"Deadlock on {nameof(SaveTripsAsync)}.", nameof(SaveTripsAsync));
