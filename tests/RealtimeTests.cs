@@ -235,7 +235,7 @@ public class RealtimeTests
         Assert.Same(Assert.Single(store.EntitySelectorsByStopId["S4"]), Assert.Single(store.EntitySelectorsByAgencyId["A1"]));
         Assert.Equal("AL1", Assert.Single(store.EntitySelectorsByRouteId["R1"]).AlertId);
         Assert.Empty(store.EntitySelectorsByTripId);
-        // AL1 runs from 23:03:20 to 01:03:20 UTC around 1 January 1970; it is active only for an agency with a time zone.
+        // AL1 runs from 23:03:20 to 01:03:20 UTC around 1 January 1970, so it is not active now; an agency with a time zone gets its period.
         var zones = new Dictionary<string, TimeZoneInfo> { ["A1"] = TimeZoneInfo.Utc }.ToFrozenDictionary();
         Assert.False(TestSnapshot.Alerts(200).Items[0].IsActive(new VehiclePosition { AgencyId = "A1" }, zones, out var period));
         Assert.Equal((new DateTime(1, 1, 1, 23, 3, 20).ToLongTimeString(), new DateTime(1, 1, 1, 1, 3, 20).ToLongTimeString()), period);

@@ -19,7 +19,7 @@ public class GTFSDataWriteServiceBase : DataAccessServicesBase
     protected IGtfsDataWriteContextFactory DataWriteContextFactory { get; }
 
     /// <summary>
-    /// May be null, following the factory's nullable return.
+    /// The factory's connection string in readable form.
     /// </summary>
     protected string? ReadableConnectionString => DataWriteContextFactory.GetReadableConnectionString();
 }

@@ -208,7 +208,8 @@ public class GtfsDataWriteContext(
 
     // Entity-list forms of the saves above (GtfsStaticDataWriteServices): each maps its entities
     // through the To*Dto mappers, resolving keys through the static store as the importer does,
-    // and writes through the same COPY path. Rows whose keys do not resolve are skipped.
+    // and writes through the same COPY path. Rows whose required keys do not resolve are skipped;
+    // optional keys that do not resolve stay null.
     public Task SaveAgenciesAsync(IList<Agency> agencies) =>
         SaveAgenciesAsync(agencies.Select(x => x.ToAgencyDto()).ToAsyncEnumerable());
 

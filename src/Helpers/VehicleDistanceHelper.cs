@@ -6,7 +6,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Helpers;
 internal static class VehicleDistanceHelper {
     
     /// <summary>
-    /// Positions the vehicle relative to projected distances along the shape to ensure it does not go backwards once it has passed a shape point.
+    /// Positions the vehicle at the distance along the shape of its projection onto the nearest shape segment.
     /// </summary>
     internal static double GetVehicleShapeDistance((double, double) vehicle, IList<ShapeJourneyStopShape> shape)
     {

@@ -11,7 +11,7 @@ namespace Prireto.Integration.GTFS.DataAccess.PostgreSQL.Services;
 public partial class GTFSStaticDataWriteServices : GTFSDataWriteServiceBase
 {
     /// <summary>
-    /// Builds a list of routes based on the provided route type. If the route type is null or empty, all routes are returned.
+    /// Builds a list of routes based on the configured route type. If the route type is null or empty, all routes are returned.
     /// </summary>
     /// <param name="sources">The collection of routes.</param>
     /// <returns>A list of routes that match the specified route type.</returns>

@@ -710,7 +710,7 @@ public class GtfsDataReadServices :
                     var aimedDateTime = new DateTimeOffset(dayBase.Date
                         .Add(scheduledTime.ToTimeSpan()), dayBase.Offset);
 
-                    // If result falls before dayBase, shift it forward by 1 day
+                    // If result falls more than 12 hours before dayBase, shift it forward by 1 day
                     var diff = aimedDateTime - dayBase;
                     // Only ArrivalTime is attached to the date of the sample stop's expected
                     // arrival, so a trip crossing midnight can land a day off. For example, with

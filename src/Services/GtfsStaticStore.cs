@@ -123,8 +123,8 @@ public class GtfsStaticStore : IGtfsStaticStore
 
     /// <summary>
     /// Expects TryStartRefresh to have returned true first, because the finally block calls
-    /// FinishRefresh, which releases the semaphore. Without that, the semaphore count rises above
-    /// one and later refreshes can overlap.
+    /// FinishRefresh, which releases the semaphore. Without that, the release either frees another
+    /// caller's hold, so later refreshes can overlap, or throws SemaphoreFullException.
     /// </summary>
     public async Task RefreshAsync(IDictionary<string, string> rules, bool useNdov = false)
     {
@@ -134,8 +134,8 @@ public class GtfsStaticStore : IGtfsStaticStore
             
             var mainStopwatch = Stopwatch.StartNew();
             // These nine loads start together, and each one uses its own context from the factory.
-            // They read only the database and write only their own fields, so their order does not
-            // matter.
+            // They write only their own fields (and, with useNdov, the NDOV matches in the
+            // database), so their order does not matter.
             var agencies = UpdateAgenciesAsync();
             var calendarPks = UpdateCalendarPksAsync();
             var calendars = UpdateCalendarsAsync();

@@ -19,7 +19,7 @@ public static class GtfsRealtimeWriter
     /// </summary>
     public static void WriteTripUpdate(this NpgsqlBinaryImporter writer, TripUpdateDto dto, long realtimeFeedId)
     {
-        // The record's own id goes first and the feed id second. The other record kinds order
+        // The record's own id goes first and the feed id second. Some other record kinds order
         // these differently, so each one needs its own column list.
         writer.Write(dto.Id, NpgsqlTypes.NpgsqlDbType.Varchar); // "id"
         writer.Write(realtimeFeedId, NpgsqlTypes.NpgsqlDbType.Bigint); // "realtime_feed_id"

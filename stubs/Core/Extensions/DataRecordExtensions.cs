@@ -6,8 +6,9 @@ namespace Prireto.Common.Core.Extensions;
 
 /// <summary>
 /// Typed column reads by name or ordinal. Nullable reads give null for NULL and for an ordinal
-/// below 0 (an absent optional CSV column); the others give the type's default for NULL. Values
-/// are converted, so text (CSV) and numeric columns of another width both read.
+/// below 0 (an absent optional CSV column); the others give the type's default for NULL, and an
+/// empty string for text. Values are converted, so text (CSV) and numeric columns of another
+/// width both read.
 /// </summary>
 public static class DataRecordExtensions
 {
